@@ -1,0 +1,18 @@
+using System.Text.Json.Nodes;
+using Dalneto.Core.Localization;
+using Dalneto.Core.Singbox;
+using Dalneto.Core.Sni;
+
+namespace Dalneto.Desktop.Services;
+
+/// <summary>
+/// Disconnected is 0 and thus default; reordering members renumbers every state.
+/// </summary>
+public enum ConnectionState
+{
+    Disconnected,
+    Connecting,
+    Connected,
+    Disconnecting,
+    Error
+}
