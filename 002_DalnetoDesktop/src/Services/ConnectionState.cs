@@ -1,7 +1,4 @@
 using System.Text.Json.Nodes;
-using Dalneto.Core.Localization;
-using Dalneto.Core.Singbox;
-using Dalneto.Core.Sni;
 
 namespace Dalneto.Desktop.Services;
 
