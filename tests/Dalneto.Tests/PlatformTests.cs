@@ -1,0 +1,99 @@
+using System.Text;
+using Dalneto.Core;
+using Dalneto.Desktop.Services;
+using SkiaSharp;
+using Xunit;
+using ZXing;
+using ZXing.Common;
+
+namespace Dalneto.Tests;
+
+public class PlatformTests
+{
+    const string Subscription = "https://sub.example.com/s/abc?token=1&lang=ru";
+
+    /// <summary>A PNG of the given pixels (BGRA, unpremultiplied), as a file on disk would hold it.</summary>
+    static byte[] Png(byte[] pixels, int width, int height)
+    {
+        using var bitmap = new SKBitmap(new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Unpremul));
+        System.Runtime.InteropServices.Marshal.Copy(pixels, 0, bitmap.GetPixels(), pixels.Length);
+        using var image = SKImage.FromBitmap(bitmap);
+        return image.Encode(SKEncodedImageFormat.Png, 100).ToArray();
+    }
+
+    static byte[] QrPng(string text, bool transparent)
+    {
+        var code = new BarcodeWriterPixelData
+        {
+            Format = BarcodeFormat.QR_CODE,
+            Options = new EncodingOptions { Width = 240, Height = 240, Margin = 2 }
+        }.Write(text);
+        // Exported codes often have a transparent background whose pixels are transparent black.
+        if (transparent)
+            for (int i = 0; i < code.Pixels.Length; i += 4)
+                if (code.Pixels[i] == 255) code.Pixels[i] = code.Pixels[i + 1] = code.Pixels[i + 2] = code.Pixels[i + 3] = 0;
+        return Png(code.Pixels, code.Width, code.Height);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void QrImageDecodesToItsSubscriptionLink(bool transparent)
+    {
+        Assert.Equal(Subscription, QrImport.Decode(QrPng(Subscription, transparent)));
+    }
+
+    [Theory]
+    [InlineData("blank", "На изображении не найден QR-код.")]
+    [InlineData("text", "Не удалось открыть изображение. Выберите файл PNG, JPEG или WebP.")]
+    [InlineData("empty", "Не удалось открыть изображение. Выберите файл PNG, JPEG или WebP.")]
+    public void ImagesWithoutACodeAreRefused(string kind, string message)
+    {
+        byte[] image = kind switch
+        {
+            "blank" => Png(Enumerable.Repeat((byte)255, 64 * 64 * 4).ToArray(), 64, 64),
+            "text" => Encoding.UTF8.GetBytes("not an image, just a subscription note"),
+            _ => []
+        };
+        var error = Assert.Throws<ProfileException>(() => QrImport.Decode(image));
+        Assert.Equal(L10n.Text(message), error.Message);
+    }
+
+    [Theory]
+    [InlineData("happ://add/https%3A%2F%2Fsub.example.com%2Fs%2Fabc%3Ftoken%3D1%26lang%3Dru")]
+    [InlineData(" HAPP://add/https%3A%2F%2Fsub.example.com%2Fs%2Fabc%3Ftoken%3D1%26lang%3Dru\n")]
+    [InlineData(Subscription)]
+    public void BrowserLinksGiveTheSubscriptionAddress(string link)
+    {
+        Assert.Equal(Subscription, BrowserImport.Parse(link));
+    }
+
+    [Theory]
+    [InlineData("http://sub.example.com/s/abc")]
+    [InlineData("vless://6f2c8f8e-3d1b-4a57-9c8e-1f4b2d7a9e10@vpn.example.com:443")]
+    [InlineData("happ://add/http%3A%2F%2Fsub.example.com%2Fs%2Fabc")]
+    [InlineData("happ://add/")]
+    public void OtherBrowserLinksAreRefused(string link)
+    {
+        var error = Assert.Throws<ProfileException>(() => BrowserImport.Parse(link));
+        Assert.Equal(L10n.Text("Для подписки нужна защищённая HTTPS-ссылка."), error.Message);
+    }
+
+    [Fact]
+    public void OffWindowsPlatformServicesSayTheyAreUnavailable()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        var guard = new WindowsGuard();
+        Assert.Equal(GuardState.Unavailable, guard.ReadState());
+        Assert.Throws<PlatformNotSupportedException>(guard.Enable);
+        Assert.Throws<PlatformNotSupportedException>(guard.Disable);
+        Assert.True(guard.StopAsync().IsCompletedSuccessfully);
+        using (var power = new PowerNotifications(_ => { }))
+            Assert.False(power.Registered);
+        Assert.Throws<PlatformNotSupportedException>(() => StartupRegistration.Set(true));
+        Assert.Throws<PlatformNotSupportedException>(() => BrowserImport.Register(true, "/opt/dalneto/Dalneto"));
+        // The platform check comes before the window is touched.
+        Assert.Throws<PlatformNotSupportedException>(() => new WindowsIntegration(null!, () => { }, () => { }, () => { }));
+        Assert.False(WindowsIntegration.IsHighContrast());
+    }
+}
