@@ -234,6 +234,12 @@ public partial class MainWindow : Window
         return best.Profile;
     }
 
+    /// <summary>
+    /// Progress of the re-check that precedes a reconnect; ServerSelection reports it on the UI
+    /// thread.
+    /// </summary>
+    private void ResolvingStatus(string text) => AutoSelectionSummary.Text = text;
+
     private void UseManualSelection(object? s, RoutedEventArgs e)
     {
         if (busy || closing) return;
@@ -392,7 +398,7 @@ public partial class MainWindow : Window
             if (!closing && !stop.IsCancellationRequested && saved.AutomaticReportConsent == consent)
             {
                 CommitPreferences(saved with { ReportDeliveredAt = report.CreatedAt });
-                DiagnosticJournal.Current.Record(DiagnosticCode.AutomaticReportSucceeded);
+                DiagnosticJournal.Current.Record(DiagnosticCode.ReportSent);
             }
         }
         catch (Exception ex) when (ex is HttpRequestException or IOException or JsonException or InvalidOperationException or OperationCanceledException or ProfileException) { }

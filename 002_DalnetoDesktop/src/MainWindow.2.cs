@@ -25,7 +25,7 @@ public partial class MainWindow
 			// FindIndex returns -1 when the active id is not in the library, which clears the
 			// selection.
 			SubscriptionLibrarySelector.SelectedIndex = Array.FindIndex(items, s => s.Id == saved.ActiveSubscriptionId);
-			SubscriptionLibrarySelector.IsEnabled = !busy && !refreshingSubscription && engine.State is Dalneto.Desktop.Services.ConnectionState.Stopped or Dalneto.Desktop.Services.ConnectionState.Error;
+			SubscriptionLibrarySelector.IsEnabled = !busy && !refreshingSubscription && engine.State is Dalneto.Desktop.Services.ConnectionState.Disconnected or Dalneto.Desktop.Services.ConnectionState.Error;
 			var inactive = items.Where(s => s.Id != saved.ActiveSubscriptionId).ToArray();
 			if (InactiveSubscriptions.ItemsSource is not LibraryItem[] previous || !previous.SequenceEqual(inactive))
 				InactiveSubscriptions.ItemsSource = inactive;

@@ -93,6 +93,7 @@ public partial class MainWindow : Window
         // already localized.
         L10n.Configure(saved.Language);
         InitializeComponent();
+        HomeProviders.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<HomeProvider>((_, _) => (Control)XamlBuilder.Build(new RootProvider(this)));
         InitializeBranding();
         InitializeLocalization();
         // Engine events may come from any thread and are marshalled to the UI thread; ones
@@ -289,7 +290,7 @@ public partial class MainWindow : Window
         if (mode == ConnectionMode.Proxy)
         {
             // Proxy mode is refused while the kill switch guard is active or recovering.
-            if (guardState is GuardState.Active or GuardState.Recovering)
+            if (guardState is GuardState.On or GuardState.Partial)
             {
                 ShowMessage(L10n.Text("Kill Switch включён"), L10n.Text("Для режима прокси сначала отключите постоянную защиту в настройках."));
                 return false;
@@ -435,7 +436,7 @@ public partial class MainWindow : Window
             : L10n.Text("Подписка пока не добавлена.");
         // Only the power button's accessible name depends on this branch; the headline is set
         // again right below for every state.
-        if (engine.State is ConnectionState.Idle or ConnectionState.Error)
+        if (engine.State is ConnectionState.Disconnected or ConnectionState.Error)
         {
             AutomationProperties.SetName(PowerButton, saved.Servers.Count == 0 ? L10n.Text("Добавить подписку") : L10n.Text("Подключиться"));
             ConnectionHeadline.Text = L10n.Text("VPN выключен");

@@ -78,7 +78,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        DiagnosticJournal.Current.Record(DiagnosticCode.PlatformCheck);
+        DiagnosticJournal.Current.Record(DiagnosticCode.NetworkChanged);
         // The task is kept in powerOperation. RecoverNetworkAsync catches its own exceptions, so
         // the task does not fault through that path.
         powerOperation = RecoverNetworkAsync();
@@ -99,7 +99,7 @@ public partial class MainWindow : Window
         }
         catch (Exception exception)
         {
-            DiagnosticJournal.Current.Record(DiagnosticCode.RuntimeError, exception);
+            DiagnosticJournal.Current.Record(DiagnosticCode.RecoveryFailed, exception);
             if (!closing)
             {
                 Notice.Text = L10n.Text(
@@ -188,7 +188,7 @@ public partial class MainWindow : Window
         }
         catch (Exception exception)
         {
-            DiagnosticJournal.Current.Record(DiagnosticCode.BackendUnavailable, exception);
+            DiagnosticJournal.Current.Record(DiagnosticCode.ReportFailed, exception);
             // ProfileException messages are meant for the user and are shown as they are. Any
             // other error gets a generic message.
             DiagnosticsStatus.Text = exception is ProfileException
@@ -294,14 +294,14 @@ public partial class MainWindow : Window
             reportCancellation = deadline;
             string reference = await client.SendReportAsync(
                 endpoint, token, report, deadline.Token);
-            DiagnosticJournal.Current.Record(DiagnosticCode.DiagnosticReportCreated);
+            DiagnosticJournal.Current.Record(DiagnosticCode.ReportSent);
             DiagnosticsStatus.Text = L10n.Format(
                 "Отчёт отправлен. Номер обращения: {0}.",
                 reference[..8].ToUpperInvariant());
         }
         catch (Exception exception)
         {
-            DiagnosticJournal.Current.Record(DiagnosticCode.BackendUnavailable, exception);
+            DiagnosticJournal.Current.Record(DiagnosticCode.ReportFailed, exception);
             DiagnosticsStatus.Text = exception is ProfileException
                 ? exception.Message
                 : L10n.Text("Отправить не удалось. Сохраните отчёт и передайте его вручную.");
@@ -335,7 +335,7 @@ public partial class MainWindow : Window
         }
         catch (Exception exception)
         {
-            DiagnosticJournal.Current.Record(DiagnosticCode.ProfileSaveFailed, exception);
+            DiagnosticJournal.Current.Record(DiagnosticCode.StoreFailed, exception);
             DiagnosticsStatus.Text = L10n.Text(
                 "Не удалось сохранить изменение. Попробуйте ещё раз.");
         }
@@ -359,7 +359,7 @@ public partial class MainWindow : Window
         }
         catch (Exception exception)
         {
-            DiagnosticJournal.Current.Record(DiagnosticCode.ProfileSaveFailed, exception);
+            DiagnosticJournal.Current.Record(DiagnosticCode.StoreFailed, exception);
             Notice.Text = L10n.Text("Не удалось сохранить изменения. Предыдущие настройки сохранены.");
             return false;
         }
@@ -456,7 +456,7 @@ public partial class MainWindow : Window
         => action switch
         {
             RouteAction.Direct => L10n.Text("напрямую"),
-            RouteAction.Blocked => L10n.Text("блокировать"),
+            RouteAction.Block => L10n.Text("блокировать"),
             _ => L10n.Text("через VPN")
         };
 

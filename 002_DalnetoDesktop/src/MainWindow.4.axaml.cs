@@ -16,7 +16,6 @@ using ZXing;
 using ZXing.Common;
 using ZXing.Multi.QrCode;
 using ZXing.QrCode;
-using ZXing.QrCode.Internal;
 using SkiaSharp;
 
 namespace Dalneto.Desktop;
@@ -142,7 +141,7 @@ internal bool IsUpdatingSubscription => refreshingSubscription;
         _ = CheckSubscriptionUpdatesAsync(false);
     }
     internal Task CheckSubscriptionUpdatesAsync(bool afterConnection = false)
-        => StartSubscriptionRefresh(afterConnection ? SubscriptionRefreshReason.Connected : SubscriptionRefreshReason.AutomaticDue);
+        => StartSubscriptionRefresh(afterConnection ? SubscriptionRefreshReason.Connected : SubscriptionRefreshReason.Scheduled);
     Task StartSubscriptionRefresh(SubscriptionRefreshReason reason) {
         if (closing || suspended || busy || resuming) return Task.CompletedTask;
         // A second request while one refresh runs gets the running task, so refreshes never
@@ -158,7 +157,7 @@ internal bool IsUpdatingSubscription => refreshingSubscription;
                 UpdateSubscriptionStatus();
             }
             return Task.CompletedTask; }
-        return subscriptionOperation = RefreshSavedSubscriptionAsync();
+        return subscriptionOperation = SubscriptionAsync(reason != SubscriptionRefreshReason.Manual, false);
     }
     SubscriptionClient CreateSubscriptionDownloader() {
         // In proxy mode with a connected engine, the subscription is downloaded through the local
@@ -192,7 +191,6 @@ internal bool IsUpdatingSubscription => refreshingSubscription;
             measurements.Clear();
             DiagnosticJournal.Current.Record(DiagnosticCode.SubscriptionRestored, null, null);
             SyncSubscriptionControls();
-            DiagnosticJournal.Current.Record(DiagnosticCode.SubscriptionControlsSynchronized, null, null);
             refreshMessage = L10n.Text("Предыдущая подписка восстановлена. Автообновление выключено.") +
                 (engine.State == ConnectionState.Connected ? L10n.Text(" Текущее соединение продолжает работать.") : "");
             RefreshUi();

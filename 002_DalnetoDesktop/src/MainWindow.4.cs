@@ -27,7 +27,7 @@ public partial class MainWindow : Window
         ModalRestartButton.IsEnabled = ModalAcknowledge.IsEnabled = false;
         try
         {
-            var started = await Task.Run(() => TunElevation.TryRestartElevated());
+            var started = await Task.Run(() => ElevationLauncher(connect));
             // A false result goes through the same restore path as an exception.
             if (!started) throw new InvalidOperationException();
             // Marks this close as a deliberate quit so the elevated instance takes over.

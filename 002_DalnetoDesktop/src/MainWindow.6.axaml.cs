@@ -12,6 +12,17 @@ namespace Dalneto.Desktop;
 
 public partial class MainWindow : Window
 {
+    /// <summary>
+    /// Hands the window to XamlBuilder.Build as the root object, so the card's buttons reach its
+    /// handlers.
+    /// </summary>
+    private sealed class RootProvider(MainWindow window) : IServiceProvider, IRootObjectProvider
+    {
+        public object RootObject => window;
+        public object IntermediateRootObject => window;
+        public object? GetService(Type serviceType) => serviceType == typeof(IRootObjectProvider) ? this : null;
+    }
+
     private partial class XamlBuilder
     {
         /// <summary>

@@ -138,7 +138,7 @@ public partial class MainWindow
         if (preparedUpdate is null || busy || closing || updateCancellation is not null) return;
         // Installation is allowed only while the connection is stopped or in error, so the tunnel
         // is never replaced while it is running.
-        if (engine.State is not (ConnectionState.Stopped or ConnectionState.Error))
+        if (engine.State is not (ConnectionState.Disconnected or ConnectionState.Error))
         {
             AppUpdateStatus.Text = CoreL10n.Text("Сначала отключите VPN в Dalneto, чтобы установить обновление.");
             return;

@@ -152,7 +152,7 @@ public sealed partial class MainWindow
         // the elevated instance.
         wantsConnection = connect;
         if (connect) savedConnection = true;
-        if (!elevationLauncher(connect))
+        if (!ElevationLauncher(connect))
         {
             // The launch failed, so the pending auto-connect is withdrawn and the current instance
             // keeps running.
@@ -207,7 +207,7 @@ public sealed partial class MainWindow
             // Duplicate sleep or wake events are ignored; only a change of the suspended flag is
             // acted on.
             if (suspended) return;
-            DiagnosticJournal.Current.Record(DiagnosticCode.ComputerSleep);
+            DiagnosticJournal.Current.Record(DiagnosticCode.PowerSuspend);
             suspended = true;
             CancelSubscriptionUpdate();
             resumeCancellation?.Cancel();
@@ -220,7 +220,7 @@ public sealed partial class MainWindow
         else
         {
             if (!suspended) return;
-            DiagnosticJournal.Current.Record(DiagnosticCode.ComputerResume);
+            DiagnosticJournal.Current.Record(DiagnosticCode.PowerResume);
             suspended = false;
             var previous = powerOperation;
             powerOperation = ResumeAsync(previous);
@@ -264,7 +264,7 @@ public sealed partial class MainWindow
                 if (closing || suspended || !wantsConnection) return;
                 if (!ModeAllowed(saved.Mode))
                     return;
-                DiagnosticJournal.Current.Record(DiagnosticCode.ResumeAttempt);
+                DiagnosticJournal.Current.Record(DiagnosticCode.RecoveryAttempt);
                 Notice.Text = L10n.Format("Восстанавливаем соединение после {0}… {1}/4", reason, attempt + 1);
                 try
                 {
@@ -279,7 +279,7 @@ public sealed partial class MainWindow
                         await engine.DisconnectAsync();
                         return;
                     }
-                    DiagnosticJournal.Current.Record(DiagnosticCode.ResumeSucceeded);
+                    DiagnosticJournal.Current.Record(DiagnosticCode.RecoverySucceeded);
                     Notice.Text = L10n.Format("Соединение восстановлено после {0}.", reason);
                     return;
                 }
@@ -364,7 +364,7 @@ public sealed partial class MainWindow
             foreach (var check in checks) measurements[check.Profile.Id] = check;
             // The count of reachable servers is compared with the number of distinct leaf
             // profiles, not with the top-level entries.
-            Notice.Text = L10n.Format("Ответили {0} из {1}. Быстрые серверы подняты выше.", checks.Count(c => c.IsReachable), saved.Servers.SelectMany(p => p.Leaves()).DistinctBy(p => p.Id).Count());
+            Notice.Text = L10n.Format("Ответили {0} из {1}. Быстрые серверы подняты выше.", checks.Count(c => c.Available), saved.Servers.SelectMany(p => p.Leaves()).DistinctBy(p => p.Id).Count());
             FilterServers();
         }
         catch (OperationCanceledException) { Notice.Text = L10n.Text("Проверка остановлена."); }

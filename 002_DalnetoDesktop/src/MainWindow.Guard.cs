@@ -61,7 +61,7 @@ public partial class MainWindow
         if (!isAdministrator()) { GuardStatus.Text = L10n.Text("Перезапустите Dalneto с правами администратора."); return; }
         // Turning the switch on blocks ordinary internet, so it is allowed only while a TUN
         // connection is up.
-        if (engine.State != ConnectionState.Connected || activeMode != ProxyMode.Tun)
+        if (engine.State != ConnectionState.Connected || activeMode != ConnectionMode.Tun)
         {
             GuardStatus.Text = L10n.Text("Сначала подключите TUN в Dalneto. После включения защиты обычный интернет будет заблокирован при обрыве.");
             return;

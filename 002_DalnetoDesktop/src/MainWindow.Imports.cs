@@ -118,7 +118,7 @@ public partial class MainWindow
             // Dalneto route, each for IPv4 and IPv6. The result indexes follow this order.
             var addresses = await Task.WhenAll(NetworkInspection.PublicAddressAsync(client, false, timeout.Token), NetworkInspection.PublicAddressAsync(client, true, timeout.Token), engine.QueryPublicAddressAsync(false, timeout.Token), engine.QueryPublicAddressAsync(true, timeout.Token));
             if (closing) return;
-            NetworkCheckResult.Text = L10n.Format("Маршрут Windows · IPv4: {0}\nМаршрут Windows · IPv6: {1}\nЧерез Dalneto · IPv4: {2}\nЧерез Dalneto · IPv6: {3}", Display(addresses[0]), Display(addresses[1]), Display(addresses[2]), Display(addresses[3]));
+            NetworkCheckResult.Text = L10n.Format("Маршрут Windows · IPv4: {0}\nМаршрут Windows · IPv6: {1}\nЧерез Dalneto · IPv4: {2}\nЧерез Dalneto · IPv6: {3}", ResultOrUndetermined(addresses[0]), ResultOrUndetermined(addresses[1]), ResultOrUndetermined(addresses[2]), ResultOrUndetermined(addresses[3]));
             // DNS servers come from adapters that are up and not loopback, with duplicates removed
             // and at most 12 listed.
             string[] dns = await Task.Run(() => System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces().Where(n => n.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up && n.NetworkInterfaceType != System.Net.NetworkInformation.NetworkInterfaceType.Loopback).SelectMany(n => n.GetIPProperties().DnsAddresses).Select(a => a.ToString()).Distinct().Take(12).ToArray());
@@ -148,8 +148,8 @@ public partial class MainWindow
             portalAddress = result.SignIn;
             PortalResultText.Text = result.Status switch
             {
-                PortalStatus.Clear => L10n.Text("Проверочный адрес доступен. Страница входа в сеть не обнаружена."),
-                PortalStatus.Portal => L10n.Text("Сеть может требовать входа. ") + (portalAddress == null ? L10n.Text("Откройте страницу входа в настройках Wi-Fi.") : L10n.Text("Адрес страницы: ") + portalAddress.GetLeftPart(UriPartial.Authority)),
+                PortalStatus.Internet => L10n.Text("Проверочный адрес доступен. Страница входа в сеть не обнаружена."),
+                PortalStatus.SignInRequired => L10n.Text("Сеть может требовать входа. ") + (portalAddress == null ? L10n.Text("Откройте страницу входа в настройках Wi-Fi.") : L10n.Text("Адрес страницы: ") + portalAddress.GetLeftPart(UriPartial.Authority)),
                 _ => L10n.Text("Состояние сети не определено. Проверьте Wi-Fi и доступ к интернету.")
             };
             PortalOpenButton.IsVisible = portalAddress != null;

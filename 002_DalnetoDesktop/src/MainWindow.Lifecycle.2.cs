@@ -34,31 +34,12 @@ public partial class MainWindow : Window
         public override string ToString() => Name;
     }
 
-    public List<ServerProfile> VisibleServers()
-    {
-        var query = SearchBox.Text?.Trim() ?? "";
-        IEnumerable<ServerProfile> items = selected.Profiles;
-        // The country code must match exactly; the other fields match by substring.
-        if (!string.IsNullOrWhiteSpace(query))
-            items = items.Where(p => p.DisplayName.Contains(query, StringComparison.OrdinalIgnoreCase) ||
-                                     p.Name.Contains(query, StringComparison.OrdinalIgnoreCase) ||
-                                     p.CountryCode.Equals(query, StringComparison.OrdinalIgnoreCase) ||
-                                     p.Description.Contains(query, StringComparison.OrdinalIgnoreCase));
-        if (FavoriteFilterButton.IsChecked == true)
-            items = items.Where(p => saved.FavoriteIds.Contains(p.Id));
-        if ((SortBox.SelectedItem as ComboBoxItem)?.Tag as string == "latency")
-            items = items.OrderBy(p => measurements.TryGetValue(p.Id, out var measurement) ? measurement.Milliseconds ?? int.MaxValue : int.MaxValue);
-        // MeasuredLatency is null when a server was never measured and -1 when it was measured
-        // without a value.
-        return items.Select(p => p with { IsFavorite = saved.FavoriteIds.Contains(p.Id), MeasuredLatency = measurements.TryGetValue(p.Id, out var m) ? m.Milliseconds ?? -1 : null }).ToList();
-    }
-
     private async Task SubscriptionAsync(bool automatic, bool showPageWhenNeeded)
     {
         var url = saved.SubscriptionUrl;
         if (url == null)
             return;
-        DiagnosticJournal.Current.Record(DiagnosticCode.SubscriptionRefreshStarted);
+        DiagnosticJournal.Current.Record(DiagnosticCode.SubscriptionRequested);
         using var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(40));
         subscriptionCancellation = cancellation;
         refreshingSubscription = true;
@@ -93,7 +74,7 @@ public partial class MainWindow : Window
             saved = next;
             // Old latencies are keyed by ids that may no longer exist in the new list.
             measurements.Clear();
-            DiagnosticJournal.Current.Record(DiagnosticCode.SubscriptionRefreshSucceeded);
+            DiagnosticJournal.Current.Record(DiagnosticCode.SubscriptionUpdated);
             refreshMessage = engine.State == ConnectionState.Connected
                 ? L10n.Text("Список обновлён. Новые параметры применятся при следующем подключении.")
                 : L10n.Text("Подписка обновлена.");
@@ -107,7 +88,7 @@ public partial class MainWindow : Window
         }
         catch (Exception error)
         {
-            DiagnosticJournal.Current.Record(DiagnosticCode.SubscriptionRefreshFailed, error);
+            DiagnosticJournal.Current.Record(DiagnosticCode.SubscriptionFailed, error);
             // A failure is recorded only against the subscription that was actually requested.
             if (!closing && saved.SubscriptionUrl == url)
             {

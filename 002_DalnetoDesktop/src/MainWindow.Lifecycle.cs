@@ -26,5 +26,5 @@ public partial class MainWindow
     /// <summary>
     /// A null value means the server gave no answer.
     /// </summary>
-    internal static string ResultOrUndetermined(string value) => value ?? L10n.Text("нет ответа — результат не определён");
+    internal static string ResultOrUndetermined(string? value) => value ?? L10n.Text("нет ответа — результат не определён");
 }

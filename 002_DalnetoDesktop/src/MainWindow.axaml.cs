@@ -39,6 +39,7 @@ public partial class MainWindow : Window
     private WindowsIntegration windowsIntegration;
     private DiagnosticReport? diagnosticPreview;
     private bool elevating;
+    private bool savedConnection;
     private PowerNotifications? powerNotifications;
     private Task? powerOperation;
     private CancellationTokenSource? resumeCancellation;
@@ -81,10 +82,11 @@ public partial class MainWindow : Window
     private CancellationTokenSource? updateCancellation;
     private PreparedUpdate? preparedUpdate;
     /// <summary>
-    /// Each offer pairs a release manifest with its notes text, so the two always travel together.
+    /// Each offer pairs a release manifest with the signed envelope it came in, which preparing the
+    /// update verifies again.
     /// </summary>
-    private (ReleaseManifest Release, string Notes)? pendingUpdateOffer;
-    private (ReleaseManifest Release, string Notes)? currentUpdateOffer;
+    private (ReleaseManifest Manifest, string Envelope)? pendingUpdateOffer;
+    private (ReleaseManifest Manifest, string Envelope)? currentUpdateOffer;
     private bool startupUpdateChecked;
 
     /// <summary>

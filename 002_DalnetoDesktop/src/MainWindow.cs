@@ -54,7 +54,7 @@ public partial class MainWindow
         ModalCancel.Content = value ? L10n.Text("Отменить") : L10n.Text("Закрыть");
         // Error counts as disconnected here, so import, testing and mode changes are allowed again
         // after a failed connection.
-        bool direct = engine.State is ConnectionState.Idle or ConnectionState.Error;
+        bool direct = engine.State is ConnectionState.Disconnected or ConnectionState.Error;
         ImportButton.IsEnabled = !value && !refreshingSubscription && (direct || engine.State == ConnectionState.Connected);
         SubscriptionInput.IsEnabled = ImportButton.IsEnabled;
         RefreshButton.IsEnabled = !value && saved.SubscriptionUrl is not null;
@@ -95,7 +95,7 @@ public partial class MainWindow
         }
         catch (Exception exception)
         {
-            DiagnosticJournal.Current.Record(DiagnosticCode.PersistenceFailure, exception);
+            DiagnosticJournal.Current.Record(DiagnosticCode.StoreFailed, exception);
             Notice.Text = L10n.Text("Не удалось сохранить настройки в профиле Windows.");
         }
     }
@@ -280,7 +280,7 @@ public partial class MainWindow
         }
         catch (Exception exception)
         {
-            DiagnosticJournal.Current.Record(DiagnosticCode.Exception, exception);
+            DiagnosticJournal.Current.Record(DiagnosticCode.ImportFailed, exception);
             Notice.Text = L10n.Text("Загрузка не удалась. Текущая подписка сохранена.");
         }
         finally
@@ -343,7 +343,7 @@ public partial class MainWindow
             if (!ModeAllowed(saved.Mode)) return;
         }
 
-        DiagnosticJournal.Current.Record(DiagnosticCode.StateTransition);
+        DiagnosticJournal.Current.Record(engine.State == ConnectionState.Connected ? DiagnosticCode.DisconnectRequested : DiagnosticCode.ConnectRequested);
         // Decided from the state before the await. Anything true here marks this as a connect
         // attempt, so the power button acts as cancel.
         connectingRequest = engine.State != ConnectionState.Connected;
@@ -365,7 +365,7 @@ public partial class MainWindow
                 activeMode = saved.Mode;
                 await ConnectConfiguredAsync(activeProfile, saved.Mode == ConnectionMode.Tun,
                     saved.BypassLan, action.Token,
-                    applyOperatorLimits: saved.Mode == ConnectionMode.Proxy);
+                    systemProxy: saved.Mode == ConnectionMode.Proxy);
                 // A cancel that arrives after the connection is already up does not throw, so the
                 // tunnel is torn down here to honour it.
                 if (!wantsConnection || action.IsCancellationRequested)
@@ -394,16 +394,13 @@ public partial class MainWindow
         switch (update.State)
         {
             case ConnectionState.Connected:
-                DiagnosticJournal.Current.Record(DiagnosticCode.StateConnected);
+                DiagnosticJournal.Current.Record(DiagnosticCode.Connected);
                 break;
             case ConnectionState.Error:
-                DiagnosticJournal.Current.Record(DiagnosticCode.StateError);
+                DiagnosticJournal.Current.Record(DiagnosticCode.ConnectionFailed);
                 break;
             case ConnectionState.Disconnected:
-                DiagnosticJournal.Current.Record(DiagnosticCode.StateDisconnected);
-                break;
-            default:
-                DiagnosticJournal.Current.Record(DiagnosticCode.StateTransition);
+                DiagnosticJournal.Current.Record(DiagnosticCode.Disconnected);
                 break;
         }
 

@@ -1,0 +1,49 @@
+using Avalonia.Styling;
+using Dalneto.Core;
+using Dalneto.Desktop.Services;
+using Xunit;
+
+namespace Dalneto.Tests;
+
+public class WindowTests
+{
+    [Fact]
+    public void StartsWithSavedStateAndShowsEveryPage() => Ui.Run(async () =>
+    {
+        var folder = Ui.NewFolder();
+        var servers = SubscriptionParser.Parse("trojan://p@a.example.com:443#%F0%9F%87%A9%F0%9F%87%AA%20A\ntrojan://p@b.example.com:443#B").Servers;
+        new SecureStore(Path.Combine(folder, "state.dat")).Save(new SavedState
+        {
+            Language = "en", Theme = AppTheme.Dark, Servers = servers, SelectedId = servers[1].Id, ProviderName = "Stand-in"
+        });
+        var window = Ui.Open(folder);
+        try
+        {
+            Assert.Equal("Dalneto", window.Title);
+            Assert.Equal(ThemeVariant.Dark, window.RequestedThemeVariant);
+            Assert.Equal(L10n.Catalog["Подключение"], window.PageTitle.Text);
+            Assert.Equal(L10n.Catalog["Подключиться"], Avalonia.Automation.AutomationProperties.GetName(window.PowerButton));
+            Assert.Equal(2, window.ServersList.ItemCount);
+            Assert.Equal("B", window.ConnectionDescription.Text);
+            Assert.Equal("Stand-in", window.ProviderConnectionName.Text);
+            foreach (var (nav, page) in new (Avalonia.Controls.Button, Avalonia.Controls.Control)[]
+            {
+                (window.SubscriptionNav, window.SubscriptionPage), (window.RoutingNav, window.RoutingPage),
+                (window.ToolsNav, window.ToolsPage), (window.SettingsNav, window.SettingsPage), (window.ConnectionNav, window.ConnectionPage)
+            })
+            {
+                Ui.Click(nav);
+                Assert.True(page.IsVisible);
+                Assert.Contains("active", nav.Classes);
+            }
+            Ui.Click(window.ApplicationSupportButton);
+            Assert.True(window.DiagnosticsPage.IsVisible);
+            Assert.False(window.ConnectionPage.IsVisible);
+        }
+        finally
+        {
+            await Ui.CloseAsync(window);
+            L10n.Configure("ru");
+        }
+    });
+}
