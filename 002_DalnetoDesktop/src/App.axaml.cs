@@ -67,12 +67,9 @@ public sealed partial class App : Application
     /// </summary>
     private static WindowIcon PlaceholderIcon()
     {
-        using var bitmap = new WriteableBitmap(new PixelSize(32, 32), new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Premul);
+        var bitmap = new WriteableBitmap(new PixelSize(32, 32), new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Premul);
         using (var pixels = bitmap.Lock())
             System.Runtime.InteropServices.Marshal.Copy(Enumerable.Repeat(unchecked((int)0xFF2F6BFF), 32 * 32).ToArray(), 0, pixels.Address, 32 * 32);
-        using var stream = new MemoryStream();
-        bitmap.Save(stream);
-        stream.Position = 0;
-        return new WindowIcon(stream);
+        return new WindowIcon(bitmap);
     }
 }

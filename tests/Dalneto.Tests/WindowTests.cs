@@ -46,4 +46,26 @@ public class WindowTests
             L10n.Configure("ru");
         }
     });
+
+    [Fact]
+    public void AddsStandInSubscriptionAndConnectsThroughTheCore() => Ui.Run(async () =>
+    {
+        var window = Ui.Open(Ui.NewFolder());
+        try
+        {
+            window.HealthEndpointsInput.Text = Ui.Stub("/generate_204");
+            Ui.Click(window.SaveHealthEndpointsButton);
+            window.SubscriptionInput.Text = Ui.Stub("/sub");
+            Ui.Click(window.ImportButton);
+            await Ui.Until(() => window.ServersList.ItemCount == 2);
+            Assert.Equal("Stand-in provider", window.ProviderConnectionName.Text);
+
+            Ui.Click(window.PowerButton);
+            await Ui.Until(() => window.StatusPill.Classes.Contains("connected"));
+            Assert.Matches(@"\d+", window.LatencyText.Text);
+            Ui.Click(window.PowerButton);
+            await Ui.Until(() => !window.StatusPill.Classes.Contains("connected"));
+        }
+        finally { await Ui.CloseAsync(window); }
+    });
 }
