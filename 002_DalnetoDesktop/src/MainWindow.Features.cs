@@ -359,7 +359,7 @@ public sealed partial class MainWindow
         try
         {
             var checks = await new ServerSelection(CreateProbe).MeasureAsync(saved.Servers, action.Token,
-                (done, total) => Dispatcher.UIThread.Post(() => Notice.Text = L10n.Format("Проверяем серверы… {0}/{1}", done, total)));
+                (done, total) => Notice.Text = L10n.Format("Проверяем серверы… {0}/{1}", done, total));
             stability.Record(checks);
             foreach (var check in checks) measurements[check.Profile.Id] = check;
             // The count of reachable servers is compared with the number of distinct leaf

@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Dalneto.Desktop;
 using Dalneto.Desktop.Services;
 
@@ -21,17 +22,23 @@ static class Ui
 {
     static readonly HeadlessUnitTestSession Session = HeadlessUnitTestSession.StartNew(typeof(HeadlessApp), AvaloniaTestIsolationLevel.PerAssembly);
 
-    public static void Run(Func<Task> test) => Session.Dispatch(test, CancellationToken.None).GetAwaiter().GetResult();
+    public static void Run(Func<Task> test) => Session.Dispatch(async () => { await test(); return true; }, CancellationToken.None).GetAwaiter().GetResult();
 
     public static string NewFolder() => Directory.CreateTempSubdirectory("dalneto-window-").FullName;
+
+    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<MainWindow, string> Stores = [];
 
     public static MainWindow Open(string folder, Action<MainWindow>? beforeShow = null)
     {
         var window = new MainWindow(new SecureStore(Path.Combine(folder, "state.dat")));
+        Stores.Add(window, Path.Combine(folder, "state.dat"));
         beforeShow?.Invoke(window);
         window.Show();
         return window;
     }
+
+    /// <summary>What the window has saved.</summary>
+    public static SavedState Saved(MainWindow window) => new SecureStore(Stores.TryGetValue(window, out var path) ? path : null).Load();
 
     public static async Task CloseAsync(MainWindow window)
     {
@@ -39,9 +46,11 @@ static class Ui
         window.Closed += (_, _) => closed.TrySetResult();
         window.QuitFromTray();
         await closed.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        // The window set the language its state asked for; other tests read the source texts.
+        Dalneto.Core.L10n.Configure("ru");
     }
 
-    public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+    public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
 
     public static void Check(CheckBox box, bool value) => box.IsChecked = value;
 
@@ -56,4 +65,42 @@ static class Ui
     }
 
     public static string Stub(string path) => Environment.GetEnvironmentVariable("DALNETO_STUB_URL") + path;
+
+    /// <summary>Puts a document on the stand-in server, with FILE.headers.json when given.</summary>
+    public static string Serve(string name, string content, string? headers = null)
+    {
+        var root = Environment.GetEnvironmentVariable("DALNETO_STUB_ROOT")!;
+        File.WriteAllText(Path.Combine(root, name), content);
+        var sidecar = Path.Combine(root, name + ".headers.json");
+        if (headers is null) File.Delete(sidecar); else File.WriteAllText(sidecar, headers);
+        return Stub("/" + name);
+    }
+
+    public static string Links => Environment.GetEnvironmentVariable("DALNETO_VMESS") + "\n" + Environment.GetEnvironmentVariable("DALNETO_SHADOWSOCKS");
+
+    /// <summary>Adds a subscription through the page's input, as a user does, and waits for the end.</summary>
+    public static async Task ImportAsync(MainWindow window, string input)
+    {
+        window.SubscriptionInput.Text = input;
+        Click(window.ImportButton);
+        await Until(() => window.ImportButton.IsEnabled && !window.CancelImportButton.IsVisible);
+    }
+
+    /// <summary>The health check goes to the stand-in server, then the stand-in subscription is added.</summary>
+    public static async Task SubscribeAsync(MainWindow window)
+    {
+        window.HealthEndpointsInput.Text = Stub("/generate_204");
+        Click(window.SaveHealthEndpointsButton);
+        await ImportAsync(window, Stub("/sub"));
+    }
+
+    public static async Task ConnectAsync(MainWindow window, bool connected = true)
+    {
+        Click(window.PowerButton);
+        await Until(() => window.StatusPill.Classes.Contains("connected") == connected && window.PowerButton.IsEnabled && window.ServersList.IsEnabled);
+    }
+
+    /// <summary>A button without a name, found by its text.</summary>
+    public static Button Button(MainWindow window, string source) => window.GetLogicalDescendants().OfType<Button>()
+        .Single(b => b.Name is null && b.Content as string == Dalneto.Core.L10n.Text(source));
 }

@@ -21,7 +21,7 @@ public class PlatformTests
         return image.Encode(SKEncodedImageFormat.Png, 100).ToArray();
     }
 
-    static byte[] QrPng(string text, bool transparent)
+    internal static byte[] QrPng(string text, bool transparent)
     {
         var code = new BarcodeWriterPixelData
         {

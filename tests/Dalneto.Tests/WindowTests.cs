@@ -40,11 +40,7 @@ public class WindowTests
             Assert.True(window.DiagnosticsPage.IsVisible);
             Assert.False(window.ConnectionPage.IsVisible);
         }
-        finally
-        {
-            await Ui.CloseAsync(window);
-            L10n.Configure("ru");
-        }
+        finally { await Ui.CloseAsync(window); }
     });
 
     [Fact]

@@ -1,0 +1,172 @@
+using Dalneto.Core;
+using Dalneto.Desktop;
+using Dalneto.Desktop.Services;
+using Xunit;
+
+namespace Dalneto.Tests;
+
+/// <summary>The connection jobs, from the window through the real engine and the stand-in VPN server.</summary>
+public class ConnectionJobTests
+{
+    // Same country as the stand-in servers, another protocol, nothing listening.
+    const string DeadGerman = "trojan://p@127.0.0.1:9#%F0%9F%87%A9%F0%9F%87%AA%20Dead";
+
+    [Fact]
+    public void ConnectsWithProtocolFallbackAndAutomaticSelection() => Ui.Run(async () =>
+    {
+        var window = Ui.Open(Ui.NewFolder());
+        try
+        {
+            await Ui.SubscribeAsync(window);
+            await Ui.ImportAsync(window, Ui.Links + "\n" + DeadGerman);
+            window.ServersList.SelectedItem = window.ServersList.Items.Cast<ServerProfile>().Single(p => p.Name.EndsWith("Dead"));
+            await Ui.ConnectAsync(window);
+            Assert.EndsWith("Stand-in VMess", window.ConnectionDescription.Text);
+            await Ui.ConnectAsync(window, false);
+
+            Ui.Click(window.AutoSelectButton);
+            await Ui.Until(() => window.AutoSelectButton.Content as string == L10n.Text("Автовыбор") && window.AutoSelectButton.IsEnabled);
+            Assert.Contains("Stand-in", window.AutoSelectionSummary.Text);
+            Assert.True(Ui.Saved(window).AutomaticSelection);
+            Assert.DoesNotContain("Dead", window.ConnectionDescription.Text);
+        }
+        finally { await Ui.CloseAsync(window); }
+    });
+
+    [Fact]
+    public void TestsPingsAndSwitchesBackWhenTheNewServerFails() => Ui.Run(async () =>
+    {
+        var window = Ui.Open(Ui.NewFolder());
+        try
+        {
+            await Ui.SubscribeAsync(window);
+            await Ui.ImportAsync(window, Ui.Links + "\ntrojan://p@127.0.0.1:9#Dead");
+            Ui.Click(window.TestButton);
+            await Ui.Until(() => window.TestButton.IsEnabled && window.Notice.Text != L10n.Text("Проверяем выбранный сервер…"));
+            Assert.StartsWith(L10n.Text("Сервер отвечает. Пинг: {0} мс.").Split('{')[0], window.Notice.Text);
+            Ui.Click(window.CheckAllButton);
+            await Ui.Until(() => window.CheckAllButton.Content as string == L10n.Text("Пинг всех"));
+            Assert.Equal(L10n.Format("Ответили {0} из {1}. Быстрые серверы подняты выше.", 2, 3), window.Notice.Text);
+            Assert.Equal(-1, window.ServersList.Items.Cast<ServerProfile>().Last().MeasuredLatency);
+
+            await Ui.ConnectAsync(window);
+            window.ServersList.SelectedItem = window.ServersList.Items.Cast<ServerProfile>().Single(p => p.Name == "Dead");
+            await Ui.Until(() => window.Notice.Text == L10n.Text("Новый маршрут не подключился. Предыдущее соединение восстановлено."), 90);
+            Assert.Contains("connected", window.StatusPill.Classes);
+            Assert.DoesNotContain("Dead", window.ConnectionDescription.Text);
+        }
+        finally { await Ui.CloseAsync(window); }
+    });
+
+    [Fact]
+    public void TunAsksForElevationOrConnectsThroughSingBox() => Ui.Run(async () =>
+    {
+        var stubs = AppContext.BaseDirectory;
+        var folder = Ui.NewFolder();
+        var restricted = new MainWindow(new SecureStore(Path.Combine(folder, "state.dat")), new VpnEngine(stubs),
+            () => new VpnEngine(stubs), () => false, () => "wg0", () => new SubscriptionClient());
+        restricted.Show();
+        try
+        {
+            Ui.Click(restricted.TunModeButton);
+            await Ui.ImportAsync(restricted, Ui.Links);
+            Ui.Click(restricted.PowerButton);
+            Assert.Equal(L10n.Text("Другой VPN уже подключён"), restricted.ModalTitle.Text);
+        }
+        finally { await Ui.CloseAsync(restricted); }
+
+        var window = Ui.Open(Ui.NewFolder());
+        try
+        {
+            await Ui.SubscribeAsync(window);
+            Ui.Click(window.TunModeButton);
+            await Ui.ConnectAsync(window);
+            Assert.Equal("TUN", window.ModeBadge.Text);
+        }
+        finally { await Ui.CloseAsync(window); }
+    });
+
+    [Fact]
+    public void ShowsTrafficAddressesAndPortal() => Ui.Run(async () =>
+    {
+        var window = Ui.Open(Ui.NewFolder(), w => w.InspectionClient = () => new HttpClient(new LocalProbe()));
+        try
+        {
+            await Ui.SubscribeAsync(window);
+            await Ui.ConnectAsync(window);
+            await window.ReadTrafficTick();
+            using (var client = new HttpClient()) await client.GetStringAsync(Ui.Stub("/sub"));
+            await window.ReadTrafficTick();
+            Assert.StartsWith(L10n.Text("Получено {0} · отправлено {1}").Split(' ')[0], window.TrafficTotals.Text);
+            Assert.NotEqual("—", window.TrafficSpeed.Text);
+
+            Ui.Click(window.NetworkCheckButton);
+            await Ui.Until(() => window.NetworkCheckButton.Content as string == L10n.Text("Проверить IPv4 и IPv6"));
+            Assert.Contains("127.0.0.1", window.NetworkCheckResult.Text);
+            Assert.Contains(L10n.Text("нет ответа — результат не определён"), window.NetworkCheckResult.Text);
+            Ui.Click(window.PortalCheckButton);
+            await Ui.Until(() => window.PortalCheckButton.IsEnabled);
+            Assert.Equal(L10n.Text("Проверочный адрес доступен. Страница входа в сеть не обнаружена."), window.PortalResultText.Text);
+        }
+        finally { await Ui.CloseAsync(window); }
+    });
+
+    /// <summary>The public echo and probe addresses sent to the stand-in server's own.</summary>
+    sealed class LocalProbe() : DelegatingHandler(new HttpClientHandler { AllowAutoRedirect = false })
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var path = request.RequestUri!.Host.StartsWith("ipv6") ? "/none" : request.RequestUri.Host.Contains("icanhazip") ? "/ip" : "/generate_204";
+            request.RequestUri = new Uri(Ui.Stub(path));
+            return base.SendAsync(request, ct);
+        }
+    }
+
+    [Fact]
+    public void RecoversAfterSleepAndNetworkChangeAndConnectsOnLaunch() => Ui.Run(async () =>
+    {
+        var folder = Ui.NewFolder();
+        var window = Ui.Open(folder, w => w.RecoveryDelay = (_, _) => Task.CompletedTask);
+        try
+        {
+            await Ui.SubscribeAsync(window);
+            await Ui.ConnectAsync(window);
+            window.HandlePower(false);
+            await Ui.Until(() => !window.StatusPill.Classes.Contains("connected"));
+            window.HandlePower(true);
+            await Ui.Until(() => window.StatusPill.Classes.Contains("connected") && !window.IsRecovering);
+            window.HandleNetworkChange();
+            await Ui.Until(() => window.IsRecovering);
+            await Ui.Until(() => window.StatusPill.Classes.Contains("connected") && !window.IsRecovering);
+            window.AutoConnectOnLaunch.IsChecked = true;
+        }
+        finally { await Ui.CloseAsync(window); }
+
+        var again = Ui.Open(folder);
+        try { await Ui.Until(() => again.StatusPill.Classes.Contains("connected")); }
+        finally { await Ui.CloseAsync(again); }
+    });
+
+    [Fact]
+    public void SaysWhatThisSystemCannotDo() => Ui.Run(async () =>
+    {
+        var window = Ui.Open(Ui.NewFolder(), w => w.ElevationLauncher = _ => false);
+        try
+        {
+            await Ui.Until(() => window.GuardStatus.Text is not null);
+            Assert.Equal(L10n.Text("Windows не предоставила доступ к состоянию защиты."), window.GuardStatus.Text);
+            Ui.Click(window.EnableGuardButton);
+            Assert.Equal(L10n.Text("Сначала подключите TUN в Dalneto. После включения защиты обычный интернет будет заблокирован при обрыве."), window.GuardStatus.Text);
+            window.StartWithWindows.IsChecked = true;
+            Assert.False(window.StartWithWindows.IsChecked);
+            Assert.Equal(L10n.Text("Не удалось изменить автозапуск. Запустите Dalneto из постоянной папки и повторите."), window.Notice.Text);
+            window.HotkeysToggle.IsChecked = true;
+            Assert.False(window.HotkeysToggle.IsChecked);
+
+            Ui.Click(window.AdminButton);
+            await Ui.Until(() => window.ModalOverlay.IsVisible);
+            Assert.Equal(L10n.Text("Не удалось перезапустить"), window.ModalTitle.Text);
+        }
+        finally { await Ui.CloseAsync(window); }
+    });
+}
