@@ -42,17 +42,17 @@ public class ConnectionJobTests
             await Ui.SubscribeAsync(window);
             await Ui.ImportAsync(window, Ui.Links + "\ntrojan://p@127.0.0.1:9#Dead");
             Ui.Click(window.TestButton);
-            await Ui.Until(() => window.TestButton.IsEnabled && window.Notice.Text != L10n.Text("Проверяем выбранный сервер…"));
+            await Ui.Until(() => window.ServersList.IsEnabled);
             Assert.StartsWith(L10n.Text("Сервер отвечает. Пинг: {0} мс.").Split('{')[0], window.Notice.Text);
             Ui.Click(window.CheckAllButton);
-            await Ui.Until(() => window.CheckAllButton.Content as string == L10n.Text("Пинг всех"));
+            await Ui.Until(() => window.ServersList.IsEnabled);
             Assert.Equal(L10n.Format("Ответили {0} из {1}. Быстрые серверы подняты выше.", 2, 3), window.Notice.Text);
             Assert.Equal(-1, window.ServersList.Items.Cast<ServerProfile>().Last().MeasuredLatency);
 
             await Ui.ConnectAsync(window);
             window.ServersList.SelectedItem = window.ServersList.Items.Cast<ServerProfile>().Single(p => p.Name == "Dead");
-            await Ui.Until(() => window.Notice.Text == L10n.Text("Новый маршрут не подключился. Предыдущее соединение восстановлено."), 90);
-            Assert.Contains("connected", window.StatusPill.Classes);
+            await Ui.Until(() => window.Notice.Text == L10n.Text("Новый маршрут не подключился. Предыдущее соединение восстановлено.")
+                && window.StatusPill.Classes.Contains("connected"), 90);
             Assert.DoesNotContain("Dead", window.ConnectionDescription.Text);
         }
         finally { await Ui.CloseAsync(window); }

@@ -32,8 +32,8 @@ public sealed class UpdateTests : IDisposable
         var package = Zip("p.zip", ("Dalneto.exe", "new"));
         foreach (var version in new[] { "1.1.0", UpdateCoordinator.CurrentVersion })
         {
-            File.WriteAllText(Path.Combine(Served, "feed"), Release(package, version));
-            var document = await UpdateCoordinator.FetchManifestAsync(Server + "/feed", CancellationToken.None);
+            File.WriteAllText(Path.Combine(Served, "update-tests-feed"), Release(package, version));
+            var document = await UpdateCoordinator.FetchManifestAsync(Server + "/update-tests-feed", CancellationToken.None);
             var manifest = SignedDocuments.Release(document, Branding.PublicKey, ProductIdentity.Current.AppId,
                 UpdateCoordinator.CurrentVersion, DateTimeOffset.UtcNow, true);
             Assert.Equal(version, manifest.Version);
@@ -47,8 +47,8 @@ public sealed class UpdateTests : IDisposable
     public async Task PreparesOfferedOrLocalPackageBesideInstallation(bool local)
     {
         var package = Zip("p.zip", ("Dalneto.exe", "new"), ("lib/core.dll", "core"));
-        File.Copy(package, Path.Combine(Served, "package.zip"), true);
-        var envelope = local ? Release(package, "1.1.0") : Release(package, "1.1.0", "--url", Server + "/package.zip");
+        File.Copy(package, Path.Combine(Served, "update-tests-package.zip"), true);
+        var envelope = local ? Release(package, "1.1.0") : Release(package, "1.1.0", "--url", Server + "/update-tests-package.zip");
 
         var prepared = await UpdateCoordinator.PrepareAsync(envelope, local ? package : null, CancellationToken.None, root, Branding.PublicKey);
 
