@@ -71,7 +71,7 @@ public sealed class DiagnosticJournal
     };
 
     public static DiagnosticJournal Current { get; } = new(Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Dalneto"));
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Dalneto"));
 
     private readonly string folder;
     private readonly string file;

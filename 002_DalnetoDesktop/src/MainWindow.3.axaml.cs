@@ -68,7 +68,7 @@ public partial class MainWindow : Window
     private readonly CancellationTokenSource trafficCancellation = new();
 
     // Tests replace the feed and signing key so network/package paths stay local.
-    internal Func<string> UpdateFeedAddress { get; set; } =
+    internal Func<string?> UpdateFeedAddress { get; set; } =
         () => ProductIdentity.Current.UpdateUrl;
     internal Func<string, CancellationToken, Task<string>> UpdateManifestFetcher { get; set; } =
         Services.UpdateCoordinator.FetchManifestAsync;

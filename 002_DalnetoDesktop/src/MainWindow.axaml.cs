@@ -36,7 +36,7 @@ public partial class MainWindow : Window
     private bool lastImportSucceeded;
     private bool connectingRequest;
     private bool busy, closing, filtering, probing, switching, allowClose;
-    private WindowsIntegration windowsIntegration;
+    private WindowsIntegration? windowsIntegration;
     private DiagnosticReport? diagnosticPreview;
     private bool elevating;
     private bool savedConnection;

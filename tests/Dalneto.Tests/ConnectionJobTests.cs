@@ -28,7 +28,12 @@ public class ConnectionJobTests
             await Ui.Until(() => window.AutoSelectButton.Content as string == L10n.Text("Автовыбор") && window.AutoSelectButton.IsEnabled);
             Assert.Contains("Stand-in", window.AutoSelectionSummary.Text);
             Assert.True(Ui.Saved(window).AutomaticSelection);
+            await Ui.ConnectAsync(window);
             Assert.DoesNotContain("Dead", window.ConnectionDescription.Text);
+            // The timed recheck measures again and keeps the working connection.
+            window.RecheckAutomatic();
+            await Ui.Until(() => window.ServersList.IsEnabled && window.AutoSelectButton.Content as string == L10n.Text("Автовыбор"));
+            Assert.Contains("connected", window.StatusPill.Classes);
         }
         finally { await Ui.CloseAsync(window); }
     });
@@ -63,8 +68,9 @@ public class ConnectionJobTests
     {
         var stubs = AppContext.BaseDirectory;
         var folder = Ui.NewFolder();
+        string? otherTunnel = "wg0";
         var restricted = new MainWindow(new SecureStore(Path.Combine(folder, "state.dat")), new VpnEngine(stubs),
-            () => new VpnEngine(stubs), () => false, () => "wg0", () => new SubscriptionClient());
+            () => new VpnEngine(stubs), () => false, () => otherTunnel, () => new SubscriptionClient());
         restricted.Show();
         try
         {
@@ -72,6 +78,11 @@ public class ConnectionJobTests
             await Ui.ImportAsync(restricted, Ui.Links);
             Ui.Click(restricted.PowerButton);
             Assert.Equal(L10n.Text("Другой VPN уже подключён"), restricted.ModalTitle.Text);
+            Ui.Click(restricted.ModalAcknowledge);
+            otherTunnel = null;
+            Ui.Click(restricted.PowerButton);
+            Assert.Equal(L10n.Text("Нужен перезапуск Dalneto"), restricted.ModalTitle.Text);
+            Assert.True(restricted.ModalRestartButton.IsVisible);
         }
         finally { await Ui.CloseAsync(restricted); }
 

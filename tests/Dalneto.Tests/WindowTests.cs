@@ -55,9 +55,14 @@ public class WindowTests
             Ui.Click(window.ImportButton);
             await Ui.Until(() => window.ServersList.ItemCount == 2);
             Assert.Equal("Stand-in provider", window.ProviderConnectionName.Text);
+            Assert.Equal(L10n.Format("{0:0.#} ГБ из {1:0.#} ГБ", 7, 10), window.SubscriptionTrafficLeft.Text);
+            Assert.Contains(window.SubscriptionDaysLeft.Text, new[] { L10n.Format("Осталось {0} дн.", 29), L10n.Format("Осталось {0} дн.", 30) });
 
+            // An hour later, connecting also refreshes the list.
+            window.SubscriptionClock = () => DateTimeOffset.UtcNow.AddHours(2);
             Ui.Click(window.PowerButton);
             await Ui.Until(() => window.StatusPill.Classes.Contains("connected"));
+            await Ui.Until(() => window.SubscriptionUpdateStatus.Text == L10n.Text("Список обновлён. Новые параметры применятся при следующем подключении."));
             Assert.Matches(@"\d+", window.LatencyText.Text);
             Ui.Click(window.PowerButton);
             await Ui.Until(() => !window.StatusPill.Classes.Contains("connected"));

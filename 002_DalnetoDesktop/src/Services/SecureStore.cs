@@ -17,7 +17,7 @@ public sealed class SecureStore
     public SecureStore(string? path)
     {
         this.path = Path.GetFullPath(path ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Dalneto", "state.dat"));
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Dalneto", "state.dat"));
     }
 
     /// <summary>A fresh state when nothing was saved yet.</summary>
