@@ -99,6 +99,19 @@ public static class ConfigurationBuilder
             }
             outbound["streamSettings"] = stream;
         }
+        return new JsonObject
+        {
+            ["log"] = new JsonObject { ["loglevel"] = "none" },
+            ["inbounds"] = Inbounds(socksPort, socksUser, socksPassword, httpProxyPort),
+            ["outbounds"] = new JsonArray(outbound)
+        };
+    }
+
+    /// <summary>
+    /// The client's own inbounds, also used for a provider's Xray JSON.
+    /// </summary>
+    internal static JsonArray Inbounds(int socksPort, string socksUser, string socksPassword, int? httpProxyPort)
+    {
         // The SOCKS inbound listens on loopback only and requires the given user and password; UDP
         // is enabled for relayed datagrams.
         var inbounds = new JsonArray(new JsonObject
@@ -111,12 +124,7 @@ public static class ConfigurationBuilder
             // The endpoint stays loopback-only; no non-loopback inbound exists.
             inbounds.Add(new JsonObject { ["tag"] = "windows-proxy", ["listen"] = "127.0.0.1", ["port"] = httpPort,
                 ["protocol"] = "http", ["settings"] = new JsonObject { ["allowTransparent"] = false } });
-        return new JsonObject
-        {
-            ["log"] = new JsonObject { ["loglevel"] = "none" },
-            ["inbounds"] = inbounds,
-            ["outbounds"] = new JsonArray(outbound)
-        };
+        return inbounds;
     }
 
     /// <summary>
@@ -185,7 +193,7 @@ public static class ConfigurationBuilder
     }
 
     /// <summary>Picks a currently free loopback port.</summary>
-    private static int FreePort()
+    public static int FreePort()
     {
         // Binding to port 0 lets the OS pick an unused loopback port; the listener is disposed on
         // return, so the port is free but not reserved and another process could take it first.

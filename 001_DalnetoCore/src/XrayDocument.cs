@@ -67,7 +67,7 @@ public static class XrayDocument
         int? httpProxyPort, Func<int> freePort)
     {
         var document = Read(json);
-        var inbounds = new JsonArray();
+        var inbounds = ConfigurationBuilder.Inbounds(socksPort, socksUser, socksPassword, httpProxyPort);
         if (document["inbounds"] is JsonArray provided)
             foreach (var inbound in provided.OfType<JsonObject>().Where(i => Text(i, "protocol") == "dokodemo-door").ToArray())
             {
@@ -76,14 +76,6 @@ public static class XrayDocument
                 inbound["port"] = freePort();
                 inbounds.Add(inbound);
             }
-        inbounds.Add(new JsonObject
-        {
-            ["tag"] = "local", ["listen"] = "127.0.0.1", ["port"] = socksPort, ["protocol"] = "socks",
-            ["settings"] = new JsonObject { ["auth"] = "password", ["accounts"] = new JsonArray(new JsonObject { ["user"] = socksUser, ["pass"] = socksPassword }), ["udp"] = true, ["ip"] = "127.0.0.1" }
-        });
-        if (httpProxyPort is { } httpPort)
-            inbounds.Add(new JsonObject { ["tag"] = "windows-proxy", ["listen"] = "127.0.0.1", ["port"] = httpPort,
-                ["protocol"] = "http", ["settings"] = new JsonObject { ["allowTransparent"] = false } });
         document["inbounds"] = inbounds;
         document["log"] = new JsonObject { ["loglevel"] = "none" };
         document.Remove("remarks");

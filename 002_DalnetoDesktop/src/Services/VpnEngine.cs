@@ -71,7 +71,7 @@ public sealed class VpnEngine : IVpnEngine
         await DisconnectAsync();
         // A group is resolved to one of its servers by the caller.
         if (profile.IsAutomatic) throw new ProfileException(L10n.Text("Выберите сервер из автогруппы."));
-        var current = new Run(applyOperatorLimits ? FreePort() : null);
+        var current = new Run(applyOperatorLimits ? ConfigurationBuilder.FreePort() : null);
         run = current;
         LatencyMs = 0;
         SetState(ConnectionState.Connecting, L10n.Format("Подключаемся: {0}…", profile.DisplayName));
@@ -278,7 +278,7 @@ public sealed class VpnEngine : IVpnEngine
     /// <summary>sing-box in front of the core's SOCKS inbound, with the application rules and DNS.</summary>
     private async Task StartTunnelAsync(Run current, ServerProfile profile, JsonObject xray, bool bypassLan, CancellationToken ct)
     {
-        var apiPort = FreePort();
+        var apiPort = ConfigurationBuilder.FreePort();
         var secret = RandomNumberGenerator.GetHexString(32, true);
         // A provider document with a dns outbound answers DNS itself.
         var tunnel = profile.IsXrayJson
@@ -451,21 +451,14 @@ public sealed class VpnEngine : IVpnEngine
         _ => 0
     };
 
-    private static int FreePort()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
-
     /// <summary>One connection: its ports, SOCKS credentials, processes and files.</summary>
     private sealed class Run(int? httpPort)
     {
         public readonly string Id = Guid.NewGuid().ToString("N");
         public readonly string User = RandomNumberGenerator.GetHexString(16, true);
         public readonly string Password = RandomNumberGenerator.GetHexString(32, true);
-        public readonly int SocksPort = FreePort();
-        public readonly int ApiPort = FreePort();
+        public readonly int SocksPort = ConfigurationBuilder.FreePort();
+        public readonly int ApiPort = ConfigurationBuilder.FreePort();
         public readonly int? HttpPort = httpPort;
         public readonly List<Process> Processes = [];
         public readonly List<string> Files = [];
