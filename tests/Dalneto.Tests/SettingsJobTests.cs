@@ -1,3 +1,4 @@
+using Avalonia.Media;
 using Avalonia.Styling;
 using Dalneto.Core;
 using Dalneto.Desktop.Services;
@@ -60,9 +61,10 @@ public class SettingsJobTests
             window.ThemeSelector.SelectedIndex = (int)AppTheme.Dark;
             Assert.Equal(ThemeVariant.Dark, window.RequestedThemeVariant);
             Assert.Contains("selected", window.QuickDarkTheme.Classes);
+            Assert.Equal(Color.Parse("#1B2643"), ((LinearGradientBrush)window.ConnectionCard.Background!).GradientStops[0].Color);
             window.HighContrastToggle.IsChecked = true;
             Assert.Contains("high-contrast", window.Classes);
-            Assert.True(window.Resources.ContainsKey("DalnetoCanvas"));
+            Assert.Equal(Colors.Black, ((ISolidColorBrush)window.ConnectionCard.Background!).Color);
             window.ReducedMotion.IsChecked = true;
             Assert.Contains("reduced-motion", window.Classes);
             Assert.False(window.ConnectionProgress.IsIndeterminate);
