@@ -36,8 +36,8 @@ public partial class MainWindow : Window
     {
         var start = new ProcessStartInfo(Environment.ProcessPath!) {UseShellExecute = true, Verb = "runas"};
         start.Arguments = connect ? "--elevated --connect-once" : "--elevated";
-        using var process = Process.Start(start);
-        return process != null;
+        try { using var process = Process.Start(start); return process != null; }
+        catch (System.ComponentModel.Win32Exception) { return false; }
     };
     private readonly Dictionary<string, ServerMeasurement> measurements = new();
     private readonly ServerStability stability = new();

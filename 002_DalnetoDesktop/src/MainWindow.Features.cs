@@ -137,7 +137,7 @@ public sealed partial class MainWindow
         ModalRestartButton.Focus(NavigationMethod.Unspecified);
     }
 
-    private async void ConfirmElevation(object sender, RoutedEventArgs e) => await RestartElevatedAsync(true);
+    private async void ConfirmElevation(object sender, RoutedEventArgs e) => await TryRestartInTunModeAsync(true);
 
     private async void RestartAsAdmin(object sender, RoutedEventArgs e) => await RestartElevatedAsync(false);
     private async Task RestartElevatedAsync(bool connect)
@@ -163,6 +163,7 @@ public sealed partial class MainWindow
         // This flag is set before Close so that closing and dismissing the modal treat the exit as
         // an elevation restart.
         elevating = true;
+        quitRequested = true;
         Close();
     }
 

@@ -34,7 +34,7 @@ public static class Program
         updatedNonce = updated >= 0 && updated + 1 < args.Length ? args[updated + 1] : null;
         link = args.FirstOrDefault(a => a.StartsWith("happ:", StringComparison.OrdinalIgnoreCase)
             || a.StartsWith("https://", StringComparison.OrdinalIgnoreCase));
-        if (HandOver(link ?? "")) return 0;
+        if (!args.Contains("--elevated") && HandOver(link ?? "")) return 0;
         return BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
     }
 

@@ -69,20 +69,25 @@ public class ConnectionJobTests
         var stubs = AppContext.BaseDirectory;
         var folder = Ui.NewFolder();
         string? otherTunnel = "wg0";
-        var restricted = new MainWindow(new SecureStore(Path.Combine(folder, "state.dat")), new VpnEngine(stubs),
+        var store = Path.Combine(folder, "state.dat");
+        var restricted = new MainWindow(new SecureStore(store), new VpnEngine(stubs),
             () => new VpnEngine(stubs), () => false, () => otherTunnel, () => new SubscriptionClient());
         restricted.Show();
         try
         {
+            await Ui.SubscribeAsync(restricted);
+            await Ui.ConnectAsync(restricted);
             Ui.Click(restricted.TunModeButton);
-            await Ui.ImportAsync(restricted, Ui.Links);
-            Ui.Click(restricted.PowerButton);
             Assert.Equal(L10n.Text("Другой VPN уже подключён"), restricted.ModalTitle.Text);
             Ui.Click(restricted.ModalAcknowledge);
             otherTunnel = null;
-            Ui.Click(restricted.PowerButton);
+            Ui.Click(restricted.TunModeButton);
             Assert.Equal(L10n.Text("Нужен перезапуск Dalneto"), restricted.ModalTitle.Text);
-            Assert.True(restricted.ModalRestartButton.IsVisible);
+            // The real launcher cannot elevate here: Dalneto stays, connected in the mode it had.
+            Ui.Click(restricted.ModalRestartButton);
+            await Ui.Until(() => restricted.ModalStatus.Text == L10n.Text("Перезапуск отменён. Можно повторить или продолжить в режиме прокси."));
+            Assert.True(restricted.IsVisible && restricted.StatusPill.Classes.Contains("connected"));
+            Assert.Equal(ConnectionMode.Proxy, new SecureStore(store).Load().Mode);
         }
         finally { await Ui.CloseAsync(restricted); }
 
@@ -161,7 +166,7 @@ public class ConnectionJobTests
     [Fact]
     public void SaysWhatThisSystemCannotDo() => Ui.Run(async () =>
     {
-        var window = Ui.Open(Ui.NewFolder(), w => w.ElevationLauncher = _ => false);
+        var window = Ui.Open(Ui.NewFolder());
         try
         {
             await Ui.Until(() => window.GuardStatus.Text is not null);
