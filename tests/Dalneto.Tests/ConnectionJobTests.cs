@@ -118,8 +118,10 @@ public class ConnectionJobTests
 
             Ui.Click(window.NetworkCheckButton);
             await Ui.Until(() => window.NetworkCheckButton.Content as string == L10n.Text("Проверить IPv4 и IPv6"));
-            Assert.Contains("127.0.0.1", window.NetworkCheckResult.Text);
-            Assert.Contains(L10n.Text("нет ответа — результат не определён"), window.NetworkCheckResult.Text);
+            // Only the direct route's answers are the test's own; the engine's go to the public echo.
+            var direct = L10n.Format("Маршрут Windows · IPv4: {0}\nМаршрут Windows · IPv6: {1}\nЧерез Dalneto · IPv4: {2}\nЧерез Dalneto · IPv6: {3}",
+                "127.0.0.1", L10n.Text("нет ответа — результат не определён"), "", "");
+            Assert.Equal(direct.Split('\n')[..2], window.NetworkCheckResult.Text!.Split('\n')[..2]);
             Ui.Click(window.PortalCheckButton);
             await Ui.Until(() => window.PortalCheckButton.IsEnabled);
             Assert.Equal(L10n.Text("Проверочный адрес доступен. Страница входа в сеть не обнаружена."), window.PortalResultText.Text);

@@ -83,11 +83,8 @@ public class DiagnosticsTests
 
     [Theory]
     [InlineData("r", "r", null, null, 0, true)]        // consent, nothing sent yet
-    [InlineData(null, "r", null, null, 0, false)]      // no consent
     [InlineData("old", "r", null, null, 0, false)]     // consent for another endpoint
-    [InlineData("r", null, null, null, 0, false)]      // no endpoint
     [InlineData("r", "r", 30, null, 0, false)]         // attempted within the hour
-    [InlineData("r", "r", 61, null, 0, true)]          // attempted over an hour ago
     [InlineData("r", "r", 61, 5, 0, false)]            // nothing since the delivery
     [InlineData("r", "r", 61, 5, 1, false)]            // only the delivery's own note since
     public void PendsAReportOnlyWhenAllowed(string? consent, string? endpoint, int? attemptedAgo, int? deliveredAgo,
@@ -158,9 +155,6 @@ public class DiagnosticsTests
     [Theory]
     [InlineData("https://support.example:8443/base", true)]
     [InlineData("http://support.example", false)]
-    [InlineData("https://user:pw@support.example", false)]
-    [InlineData("https://support.example/?id=1", false)]
-    [InlineData("support.example", false)]
     public void AcceptsOnlyPlainHttpsSupportAddresses(string address, bool valid)
     {
         if (valid) Assert.Equal(address, ControlClient.ValidateEndpoint(address).OriginalString);

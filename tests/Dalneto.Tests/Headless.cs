@@ -52,8 +52,6 @@ static class Ui
 
     public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
 
-    public static void Check(CheckBox box, bool value) => box.IsChecked = value;
-
     public static async Task Until(Func<bool> condition, int seconds = 30)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);

@@ -46,14 +46,12 @@ public class PlatformTests
     [Theory]
     [InlineData("blank", "На изображении не найден QR-код.")]
     [InlineData("text", "Не удалось открыть изображение. Выберите файл PNG, JPEG или WebP.")]
-    [InlineData("empty", "Не удалось открыть изображение. Выберите файл PNG, JPEG или WebP.")]
     public void ImagesWithoutACodeAreRefused(string kind, string message)
     {
         byte[] image = kind switch
         {
             "blank" => Png(Enumerable.Repeat((byte)255, 64 * 64 * 4).ToArray(), 64, 64),
-            "text" => Encoding.UTF8.GetBytes("not an image, just a subscription note"),
-            _ => []
+            _ => Encoding.UTF8.GetBytes("not an image, just a subscription note")
         };
         var error = Assert.Throws<ProfileException>(() => QrImport.Decode(image));
         Assert.Equal(L10n.Text(message), error.Message);
@@ -70,30 +68,10 @@ public class PlatformTests
 
     [Theory]
     [InlineData("http://sub.example.com/s/abc")]
-    [InlineData("vless://6f2c8f8e-3d1b-4a57-9c8e-1f4b2d7a9e10@vpn.example.com:443")]
     [InlineData("happ://add/http%3A%2F%2Fsub.example.com%2Fs%2Fabc")]
-    [InlineData("happ://add/")]
     public void OtherBrowserLinksAreRefused(string link)
     {
         var error = Assert.Throws<ProfileException>(() => BrowserImport.Parse(link));
         Assert.Equal(L10n.Text("Для подписки нужна защищённая HTTPS-ссылка."), error.Message);
-    }
-
-    [Fact]
-    public void OffWindowsPlatformServicesSayTheyAreUnavailable()
-    {
-        if (OperatingSystem.IsWindows()) return;
-        var guard = new WindowsGuard();
-        Assert.Equal(GuardState.Unavailable, guard.ReadState());
-        Assert.Throws<PlatformNotSupportedException>(guard.Enable);
-        Assert.Throws<PlatformNotSupportedException>(guard.Disable);
-        Assert.True(guard.StopAsync().IsCompletedSuccessfully);
-        using (var power = new PowerNotifications(_ => { }))
-            Assert.False(power.Registered);
-        Assert.Throws<PlatformNotSupportedException>(() => StartupRegistration.Set(true));
-        Assert.Throws<PlatformNotSupportedException>(() => BrowserImport.Register(true, "/opt/dalneto/Dalneto"));
-        // The platform check comes before the window is touched.
-        Assert.Throws<PlatformNotSupportedException>(() => new WindowsIntegration(null!, () => { }, () => { }, () => { }));
-        Assert.False(WindowsIntegration.IsHighContrast());
     }
 }

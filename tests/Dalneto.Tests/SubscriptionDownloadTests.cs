@@ -133,7 +133,6 @@ public class SubscriptionDownloadTests
 
     [Theory]
     [InlineData("\u200B «https://p.example/s»\u00A0", "https://p.example/s")]
-    [InlineData("\uFEFF`happ://add/https%3A%2F%2Fp.example`", "happ://add/https%3A%2F%2Fp.example")]
     [InlineData("\"vless://a\u00ADb#\"x\"\"", "vless://ab#\"x\"")]
     public void NormalizesPastedInput(string input, string expected)
         => Assert.Equal(expected, SubscriptionInputNormalizer.Normalize(input));

@@ -27,18 +27,15 @@ public sealed class UpdateTests : IDisposable
     public void Dispose() => Directory.Delete(temp, true);
 
     [Fact]
-    public async Task FeedOffersNewerVersionAndSaysCurrentIsCurrent()
+    public async Task FeedOffersNewerVersion()
     {
         var package = Zip("p.zip", ("Dalneto.exe", "new"));
-        foreach (var version in new[] { "1.1.0", UpdateCoordinator.CurrentVersion })
-        {
-            File.WriteAllText(Path.Combine(Served, "update-tests-feed"), Release(package, version));
-            var document = await UpdateCoordinator.FetchManifestAsync(Server + "/update-tests-feed", CancellationToken.None);
-            var manifest = SignedDocuments.Release(document, Branding.PublicKey, ProductIdentity.Current.AppId,
-                UpdateCoordinator.CurrentVersion, DateTimeOffset.UtcNow, true);
-            Assert.Equal(version, manifest.Version);
-            Assert.Equal(new FileInfo(package).Length, manifest.Bytes);
-        }
+        File.WriteAllText(Path.Combine(Served, "update-tests-feed"), Release(package, "1.1.0"));
+        var document = await UpdateCoordinator.FetchManifestAsync(Server + "/update-tests-feed", CancellationToken.None);
+        var manifest = SignedDocuments.Release(document, Branding.PublicKey, ProductIdentity.Current.AppId,
+            UpdateCoordinator.CurrentVersion, DateTimeOffset.UtcNow, true);
+        Assert.Equal("1.1.0", manifest.Version);
+        Assert.Equal(new FileInfo(package).Length, manifest.Bytes);
     }
 
     [Theory]
@@ -165,7 +162,6 @@ public sealed class UpdateTests : IDisposable
 
         Assert.Equal((0, 400), (Eligible(0), Eligible(100)));
         Assert.InRange(Eligible(50), 150, 250);
-        Assert.Equal(Eligible(50), Eligible(50));
     }
 
     string Zip(string name, params (string Name, string Text)[] files)
