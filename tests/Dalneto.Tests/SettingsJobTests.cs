@@ -1,3 +1,5 @@
+using Avalonia.Controls.Presenters;
+using Avalonia.Controls.Templates;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Dalneto.Core;
@@ -65,10 +67,14 @@ public class SettingsJobTests
             window.HighContrastToggle.IsChecked = true;
             Assert.Contains("high-contrast", window.Classes);
             Assert.Equal(Colors.Black, ((ISolidColorBrush)window.ConnectionCard.Background!).Color);
+            window.ThemeSelector.SelectedIndex = (int)AppTheme.Light;
+            window.HighContrastToggle.ApplyTemplate();
+            Assert.Equal(Colors.White, ((ISolidColorBrush)window.AutoSelectButton.Foreground!).Color);
+            Assert.Equal(Colors.White, ((ISolidColorBrush)window.HighContrastToggle.GetTemplateChildren().OfType<ContentPresenter>().Single().Foreground!).Color);
             window.ReducedMotion.IsChecked = true;
             Assert.Contains("reduced-motion", window.Classes);
             Assert.False(window.ConnectionProgress.IsIndeterminate);
-            Assert.Equal((AppTheme.Dark, true, true), (Ui.Saved(window).Theme, Ui.Saved(window).HighContrast, Ui.Saved(window).ReducedMotion));
+            Assert.Equal((AppTheme.Light, true, true), (Ui.Saved(window).Theme, Ui.Saved(window).HighContrast, Ui.Saved(window).ReducedMotion));
         }
         finally { await Ui.CloseAsync(window); }
     });
