@@ -67,7 +67,7 @@ public sealed class DalnetoIcon : Control
         base.Render(context);
         // Looked up case-sensitively, so a name in other casing or a null Kind falls back to the
         // connection icon instead of throwing.
-        if (!Paths.TryGetValue(Kind, out var geometry))
+        if (Kind is null || !Paths.TryGetValue(Kind, out var geometry))
         {
             geometry = Paths["connection"];
         }

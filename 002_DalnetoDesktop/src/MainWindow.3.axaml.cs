@@ -357,12 +357,10 @@ public partial class MainWindow : Window
                 {
                     using var deadline = CancellationTokenSource.CreateLinkedTokenSource(action.Token);
                     deadline.CancelAfter(TimeSpan.FromSeconds(3));
-                    // A probe failure or timeout is ignored and the switch goes ahead; only a
-                    // cancellation of the whole action is allowed to abort here, since deadline is
+                    // A probe failure or timeout ends the switch here, before the old connection
+                    // is stopped, as does a cancellation of the whole action, since deadline is
                     // linked to it.
-                    try { await probe.ConnectAsync(target, false, false, deadline.Token); }
-                    catch (Exception error) when (error is ProfileException or OperationCanceledException)
-                    { action.Token.ThrowIfCancellationRequested(); }
+                    await probe.ConnectAsync(target, false, false, deadline.Token);
                 }
             }
             action.Token.ThrowIfCancellationRequested();

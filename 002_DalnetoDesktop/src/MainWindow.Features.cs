@@ -390,10 +390,11 @@ public sealed partial class MainWindow
     private void ShowMessage(string title, string description) => PresentModal(title, description, false);
     private void DismissModal(object? s, RoutedEventArgs e)
     {
-        // The modal cannot be dismissed once a restart is under way. While busy or reading the
-        // clipboard, Escape or Cancel stops the operation instead of closing the modal.
+        // The modal cannot be dismissed once a restart is under way. While busy, Escape or Cancel
+        // stops the operation instead of closing the modal; a clipboard read still pending finds
+        // the modal closed and drops its text.
         if (elevating) return;
-        if (busy || clipboardReading) { action?.Cancel(); return; }
+        if (busy) { action?.Cancel(); return; }
         ModalOverlay.IsVisible = false; MainContent.IsHitTestVisible = true; MainContent.IsEnabled = true; ModalInput.Text = "";
         previousFocus?.Focus(NavigationMethod.Unspecified); previousFocus = null;
         // The update offer is posted so it shows after the modal has fully closed, not inside this

@@ -39,7 +39,7 @@ public class ConnectionJobTests
     });
 
     [Fact]
-    public void TestsPingsAndSwitchesBackWhenTheNewServerFails() => Ui.Run(async () =>
+    public void TestsPingsAndKeepsTheConnectionWhenTheNewServerFails() => Ui.Run(async () =>
     {
         var window = Ui.Open(Ui.NewFolder());
         try
@@ -56,9 +56,13 @@ public class ConnectionJobTests
 
             await Ui.ConnectAsync(window);
             window.ServersList.SelectedItem = window.ServersList.Items.Cast<ServerProfile>().Single(p => p.Name == "Dead");
-            await Ui.Until(() => window.Notice.Text == L10n.Text("Новый маршрут не подключился. Предыдущее соединение восстановлено.")
-                && window.StatusPill.Classes.Contains("connected"), 90);
+            // The probe fails before the live connection is stopped; a working server is switched to.
+            await Ui.Until(() => window.Notice.Text == L10n.Text("Переключение отменено или новый сервер не ответил. Текущее соединение сохранено.")
+                && window.StatusPill.Classes.Contains("connected"));
             Assert.DoesNotContain("Dead", window.ConnectionDescription.Text);
+            var other = window.ServersList.Items.Cast<ServerProfile>().Single(p => p.Name != "Dead" && !window.ConnectionDescription.Text!.EndsWith(p.Name));
+            window.ServersList.SelectedItem = other;
+            await Ui.Until(() => window.Notice.Text == L10n.Format("Подключено: {0}.", other.DisplayName) && window.ServersList.IsEnabled);
         }
         finally { await Ui.CloseAsync(window); }
     });

@@ -26,6 +26,10 @@ public class WindowTests
             Assert.Equal(2, window.ServersList.ItemCount);
             Assert.Equal("B", window.ConnectionDescription.Text);
             Assert.Equal("Stand-in", window.ProviderConnectionName.Text);
+            // An icon whose name binds to nothing draws the connection icon.
+            window.ModalIcon.Kind = null!;
+            using (var frame = new Avalonia.Media.Imaging.RenderTargetBitmap(new Avalonia.PixelSize(36, 36)))
+            using (var context = frame.CreateDrawingContext()) window.ModalIcon.Render(context);
             foreach (var (nav, page) in new (Avalonia.Controls.Button, Avalonia.Controls.Control)[]
             {
                 (window.SubscriptionNav, window.SubscriptionPage), (window.RoutingNav, window.RoutingPage),
