@@ -79,7 +79,7 @@ public static class DnsBootstrap
             await using var stream = await response.Content.ReadAsStreamAsync(ct);
             // Bootstrap must never become its own uncontrolled download. DNS JSON is tiny;
             // reject oversized responses before buffering or parsing.
-            using var response_buffer = new MemoryStream();
+            using var responseBuffer = new MemoryStream();
             var buffer = new byte[4096];
             while (true)
             {
@@ -87,11 +87,11 @@ public static class DnsBootstrap
                 if (count == 0) break;
                 // The size is checked before each write, so the buffer never holds more than 32
                 // KiB; a response of exactly 32768 bytes is still accepted.
-                if (response_buffer.Length + count > 32 * 1024)
+                if (responseBuffer.Length + count > 32 * 1024)
                     throw new ProfileException(L10n.Text("Слишком большой ответ DNS."));
-                response_buffer.Write(buffer, 0, count);
+                responseBuffer.Write(buffer, 0, count);
             }
-            using var document = JsonDocument.Parse(response_buffer.ToArray(), new JsonDocumentOptions { MaxDepth = 8 });
+            using var document = JsonDocument.Parse(responseBuffer.ToArray(), new JsonDocumentOptions { MaxDepth = 8 });
             var root = document.RootElement;
             // A nonzero status, or no Answer section, yields an empty list rather than an error,
             // so the other record type can still supply addresses.

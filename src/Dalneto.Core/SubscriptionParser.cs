@@ -78,20 +78,20 @@ public static class SubscriptionParser
     {
         using var document = JsonDocument.Parse(Decode64(link[8..]), new JsonDocumentOptions { MaxDepth = 16 });
         JsonElement j = document.RootElement;
-        string s(string key, string fb = "")
-            => j.TryGetProperty(key, out var e) ? e.ToString() : fb;
-        if (!Guid.TryParse(s("id"), out _)) throw new ProfileException(L10n.Text("Некорректный UUID VMess."));
-        if (s("aid", "0") is not ("" or "0")) throw new ProfileException(L10n.Text("Устаревший VMess alterId не поддерживается."));
+        string Field(string key, string fallback = "")
+            => j.TryGetProperty(key, out var e) ? e.ToString() : fallback;
+        if (!Guid.TryParse(Field("id"), out _)) throw new ProfileException(L10n.Text("Некорректный UUID VMess."));
+        if (Field("aid", "0") is not ("" or "0")) throw new ProfileException(L10n.Text("Устаревший VMess alterId не поддерживается."));
         var q = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
-            ["sni"] = s("sni"), ["host"] = s("host"), ["path"] = s("path", "/"), ["fp"] = s("fp"), ["alpn"] = s("alpn"),
-            ["cipher"] = s("scy", "auto"), ["headerType"] = s("type", "none"), ["serviceName"] = s("path")
+            ["sni"] = Field("sni"), ["host"] = Field("host"), ["path"] = Field("path", "/"), ["fp"] = Field("fp"), ["alpn"] = Field("alpn"),
+            ["cipher"] = Field("scy", "auto"), ["headerType"] = Field("type", "none"), ["serviceName"] = Field("path")
         };
         return ValidateProfile(new ServerProfile
         {
-            Id = "", Name = CleanName(s("ps"), "VMess"), Protocol = "vmess", Host = s("add"),
-            Port = int.Parse(s("port")), Credential = s("id"), Transport = s("net", "tcp"),
-            Security = s("tls", "none") is ("" or "none") ? "none" : s("tls").ToLowerInvariant(), Options = q
+            Id = "", Name = CleanName(Field("ps"), "VMess"), Protocol = "vmess", Host = Field("add"),
+            Port = int.Parse(Field("port")), Credential = Field("id"), Transport = Field("net", "tcp"),
+            Security = Field("tls", "none") is ("" or "none") ? "none" : Field("tls").ToLowerInvariant(), Options = q
         });
     }
 
@@ -105,14 +105,14 @@ public static class SubscriptionParser
         var cred = Uri.UnescapeDataString(uri.UserInfo);
         if (!cred.Contains(':')) cred = Decode64(cred);
         // Only the first colon splits, so the password may contain colons.
-        var pair2 = cred.Split(':', 2);
-        if (pair2.Length != 2) throw new ProfileException(L10n.Text("Некорректный пароль Shadowsocks."));
+        var methodAndPassword = cred.Split(':', 2);
+        if (methodAndPassword.Length != 2) throw new ProfileException(L10n.Text("Некорректный пароль Shadowsocks."));
         var q = Query(uri.Query);
         if (q.ContainsKey("plugin")) throw new ProfileException(L10n.Text("Плагины Shadowsocks пока не поддерживаются."));
-        if (pair2[0] is not ("aes-128-gcm" or "aes-256-gcm" or "chacha20-ietf-poly1305" or "2022-blake3-aes-128-gcm" or "2022-blake3-aes-256-gcm" or "2022-blake3-chacha20-poly1305")) throw new ProfileException(L10n.Text("Поддерживаются только AEAD-шифры Shadowsocks."));
+        if (methodAndPassword[0] is not ("aes-128-gcm" or "aes-256-gcm" or "chacha20-ietf-poly1305" or "2022-blake3-aes-128-gcm" or "2022-blake3-aes-256-gcm" or "2022-blake3-chacha20-poly1305")) throw new ProfileException(L10n.Text("Поддерживаются только AEAD-шифры Shadowsocks."));
         // The method is stored so ValidateProfile checks it again on its own.
-        q["method"] = pair2[0];
-        return ValidateProfile(new ServerProfile { Id = "", Name = CleanName(Uri.UnescapeDataString(uri.Fragment.TrimStart('#')), "Shadowsocks"), Protocol = "shadowsocks", Host = uri.IdnHost.Trim('[', ']'), Port = uri.Port, Credential = pair2[1], Security = "aead", Options = q });
+        q["method"] = methodAndPassword[0];
+        return ValidateProfile(new ServerProfile { Id = "", Name = CleanName(Uri.UnescapeDataString(uri.Fragment.TrimStart('#')), "Shadowsocks"), Protocol = "shadowsocks", Host = uri.IdnHost.Trim('[', ']'), Port = uri.Port, Credential = methodAndPassword[1], Security = "aead", Options = q });
     }
 
     public static ServerProfile ValidateProfile(ServerProfile p)

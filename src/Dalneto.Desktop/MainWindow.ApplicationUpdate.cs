@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Media;
 using Avalonia.Interactivity;
-using CoreL10n = Dalneto.Core.L10n;
 using Avalonia.Layout;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
@@ -33,18 +32,18 @@ public partial class MainWindow
         // it for the download and changelog buttons after the modal closes.
         pendingUpdateOffer = null;
         currentUpdateOffer = offer;
-        PresentModal(CoreL10n.Format("Доступна Dalneto {0}", offer.Manifest.Version),
-            CoreL10n.Text("Рекомендуем установить новую версию: она содержит исправления и улучшения. Перед установкой можно ознакомиться с изменениями."),
+        PresentModal(L10n.Format("Доступна Dalneto {0}", offer.Manifest.Version),
+            L10n.Text("Рекомендуем установить новую версию: она содержит исправления и улучшения. Перед установкой можно ознакомиться с изменениями."),
             false);
         ModalIcon.Kind = "download";
         ModalUpdateArea.IsVisible = true;
-        ModalChangesButton.Content = CoreL10n.Text("Что изменилось — на сайте");
-        ModalUpdateButton.Content = CoreL10n.Text("Скачать обновление");
+        ModalChangesButton.Content = L10n.Text("Что изменилось — на сайте");
+        ModalUpdateButton.Content = L10n.Text("Скачать обновление");
         ModalUpdateNotes.Text = string.IsNullOrWhiteSpace(offer.Manifest.Notes)
-            ? CoreL10n.Text("Издатель не добавил описание изменений.") : offer.Manifest.Notes;
+            ? L10n.Text("Издатель не добавил описание изменений.") : offer.Manifest.Notes;
         ModalChangesButton.IsVisible = offer.Manifest.ChangelogUrl is not null;
         ModalUpdateButton.IsVisible = offer.Manifest.Url is not null;
-        ModalAcknowledge.Content = CoreL10n.Text("Позже");
+        ModalAcknowledge.Content = L10n.Text("Позже");
         ModalAcknowledge.Classes.Set("primary", false);
         if (offer.Manifest.Url is not null)
         {
@@ -67,16 +66,16 @@ public partial class MainWindow
         DismissModal(null, new()); using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(6));
         try
         {
-            updateCancellation = timeout; SetUpdateBusy(true); AppUpdateStatus.Text = CoreL10n.Text("Скачиваем и проверяем обновление…");
+            updateCancellation = timeout; SetUpdateBusy(true); AppUpdateStatus.Text = L10n.Text("Скачиваем и проверяем обновление…");
             preparedUpdate = await UpdateCoordinator.PrepareAsync(offer.Value.Envelope, null, timeout.Token);
-            InstallUpdateButton.IsEnabled = true; AppUpdateStatus.Text = CoreL10n.Format("Версия {0} готова. Отключите соединение перед установкой.", preparedUpdate.Version);
+            InstallUpdateButton.IsEnabled = true; AppUpdateStatus.Text = L10n.Format("Версия {0} готова. Отключите соединение перед установкой.", preparedUpdate.Version);
             // The confirmation is skipped when another modal is already shown, so it never
             // replaces one. The status line still holds the message.
-            if (!closing && !ModalOverlay.IsVisible) ShowMessage(CoreL10n.Text("Обновление готово"), AppUpdateStatus.Text);
+            if (!closing && !ModalOverlay.IsVisible) ShowMessage(L10n.Text("Обновление готово"), AppUpdateStatus.Text);
         }
         catch (ProfileException exception) { AppUpdateStatus.Text = exception.Message; }
-        catch (OperationCanceledException) { AppUpdateStatus.Text = CoreL10n.Text("Подготовка обновления отменена."); }
-        catch { AppUpdateStatus.Text = CoreL10n.Text("Не удалось подготовить обновление. Текущая версия сохранена."); }
+        catch (OperationCanceledException) { AppUpdateStatus.Text = L10n.Text("Подготовка обновления отменена."); }
+        catch { AppUpdateStatus.Text = L10n.Text("Не удалось подготовить обновление. Текущая версия сохранена."); }
         finally { updateCancellation = null; if (!closing) SetUpdateBusy(false); }
     }
 
@@ -84,7 +83,7 @@ public partial class MainWindow
     {
         var changelog = currentUpdateOffer?.Manifest.ChangelogUrl; if (changelog is null) return;
         try { OpenSupportLink(SubscriptionClient.ValidateUrl(changelog)); }
-        catch { ModalStatus.Text = CoreL10n.Text("Не удалось открыть страницу изменений. Попробуйте позже."); }
+        catch { ModalStatus.Text = L10n.Text("Не удалось открыть страницу изменений. Попробуйте позже."); }
     }
 
     private async void OpenUpdatePackage(object? sender, RoutedEventArgs e)
@@ -97,13 +96,13 @@ public partial class MainWindow
             SetUpdateBusy(true);
             var envelope = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
             {
-                Title = CoreL10n.Text("Подписанный документ обновления"),
+                Title = L10n.Text("Подписанный документ обновления"),
                 AllowMultiple = false,
-                FileTypeFilter = [new FilePickerFileType(CoreL10n.Text("Подпись обновления")) { Patterns = ["*.json"] }]
+                FileTypeFilter = [new FilePickerFileType(L10n.Text("Подпись обновления")) { Patterns = ["*.json"] }]
             }); var envelopePath = envelope.FirstOrDefault()?.TryGetLocalPath(); if (envelopePath is null) return;
             // The size is checked before reading so an oversized file is never loaded into memory.
             // The limit is 512 × 1024 = 524,288 bytes.
-            if (new FileInfo(envelopePath).Length > 512 * 1024) throw new ProfileException(CoreL10n.Text("Документ обновления слишком большой."));
+            if (new FileInfo(envelopePath).Length > 512 * 1024) throw new ProfileException(L10n.Text("Документ обновления слишком большой."));
             var envelopeText = await File.ReadAllTextAsync(envelopePath, timeout.Token);
             // The document is checked against the branding key, app id and current version before
             // the package picker opens. A rejected document throws and the second picker never
@@ -111,19 +110,19 @@ public partial class MainWindow
             SignedDocuments.Release(envelopeText, Branding.PublicKey, ProductIdentity.Current.AppId, UpdateCoordinator.CurrentVersion, DateTimeOffset.UtcNow, false);
             var packagePicker = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
             {
-                Title = CoreL10n.Text("Архив обновления"),
+                Title = L10n.Text("Архив обновления"),
                 AllowMultiple = false,
-                FileTypeFilter = [new FilePickerFileType(CoreL10n.Text("Пакет Dalneto")) { Patterns = ["*.zip"] }]
+                FileTypeFilter = [new FilePickerFileType(L10n.Text("Пакет Dalneto")) { Patterns = ["*.zip"] }]
             }); var packagePath = packagePicker.FirstOrDefault()?.TryGetLocalPath(); if (packagePath is null) return;
             // The same envelope text that was just checked is passed on. The file is not read
             // again, so it cannot change between the check and the preparation.
             preparedUpdate = await UpdateCoordinator.PrepareAsync(envelopeText, packagePath, timeout.Token);
-            AppUpdateStatus.Text = CoreL10n.Format("Версия {0} готова. Отключите соединение перед установкой.", preparedUpdate.Version);
+            AppUpdateStatus.Text = L10n.Format("Версия {0} готова. Отключите соединение перед установкой.", preparedUpdate.Version);
             InstallUpdateButton.IsEnabled = true;
         }
         catch (ProfileException exception) { AppUpdateStatus.Text = exception.Message; }
-        catch (OperationCanceledException) { AppUpdateStatus.Text = CoreL10n.Text("Подготовка обновления отменена."); }
-        catch { AppUpdateStatus.Text = CoreL10n.Text("Не удалось подготовить обновление. Текущая версия сохранена."); }
+        catch (OperationCanceledException) { AppUpdateStatus.Text = L10n.Text("Подготовка обновления отменена."); }
+        catch { AppUpdateStatus.Text = L10n.Text("Не удалось подготовить обновление. Текущая версия сохранена."); }
         finally
         {
             // Clearing the cancellation source here allows a new preparation even after a failure
@@ -140,7 +139,7 @@ public partial class MainWindow
         // is never replaced while it is running.
         if (engine.State is not (ConnectionState.Disconnected or ConnectionState.Error))
         {
-            AppUpdateStatus.Text = CoreL10n.Text("Сначала отключите VPN в Dalneto, чтобы установить обновление.");
+            AppUpdateStatus.Text = L10n.Text("Сначала отключите VPN в Dalneto, чтобы установить обновление.");
             return;
         }
         try
@@ -152,7 +151,7 @@ public partial class MainWindow
             Close();
         }
         catch (ProfileException exception) { AppUpdateStatus.Text = exception.Message; }
-        catch { AppUpdateStatus.Text = CoreL10n.Text("Windows не разрешила запустить установку. Текущая версия сохранена."); }
+        catch { AppUpdateStatus.Text = L10n.Text("Windows не разрешила запустить установку. Текущая версия сохранена."); }
     }
 
     private void CancelApplicationUpdate(object? sender, RoutedEventArgs e) => updateCancellation?.Cancel();

@@ -244,7 +244,7 @@ public partial class MainWindow : Window
     {
         if (busy || closing) return;
         var active = activeProfile;
-        // 只保留当前订阅里仍存在的 id。
+        // Only an id that still exists in the current subscription is kept.
         var activeId = active is not null && saved.Servers.Any(p => p.Id == active.Id)
             ? active.Id : saved.SelectedId;
         if (CommitPreferences(saved with { AutomaticSelection = false, SelectedId = activeId }))

@@ -13,7 +13,7 @@ namespace Dalneto.Desktop;
 public partial class MainWindow : Window
 {
     /// <summary>
-    /// Hands the window to XamlBuilder.Build as the root object, so the card's buttons reach its
+    /// Hands the window to ProviderCard.Build as the root object, so the card's buttons reach its
     /// handlers.
     /// </summary>
     private sealed class RootProvider(MainWindow window) : IServiceProvider, IRootObjectProvider
@@ -23,14 +23,14 @@ public partial class MainWindow : Window
         public object? GetService(Type serviceType) => serviceType == typeof(IRootObjectProvider) ? this : null;
     }
 
-    private partial class XamlBuilder
+    private static class ProviderCard
     {
         /// <summary>
         /// Builds one provider card. Reflection bindings resolve against the item's DataContext at
         /// runtime, so property names like Id, CanSelect and HasTraffic aren't checked at compile
         /// time and must match the item type.
         /// </summary>
-        public static object Build(IServiceProvider? serviceProvider)
+        public static Control Build(IServiceProvider? serviceProvider)
         {
             // Root is null when no service provider is given or the root object isn't a
             // MainWindow. The buttons are still built, but their Click handlers are never

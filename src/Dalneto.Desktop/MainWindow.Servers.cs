@@ -93,7 +93,7 @@ public partial class MainWindow : Window
         // already localized.
         L10n.Configure(saved.Language);
         InitializeComponent();
-        HomeProviders.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<HomeProvider>((_, _) => (Control)XamlBuilder.Build(new RootProvider(this)));
+        HomeProviders.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<HomeProvider>((_, _) => ProviderCard.Build(new RootProvider(this)));
         InitializeBranding();
         InitializeLocalization();
         // Engine events may come from any thread and are marshalled to the UI thread; ones

@@ -33,7 +33,7 @@ public partial class MainWindow
 			if (!SubscriptionNameInput.IsFocused) SubscriptionNameInput.Text = saved.SubscriptionLabel ?? saved.ProviderName ?? "";
 			var history = saved.SubscriptionHistory.Select((s, i) => Dalneto.Core.L10n.Format("{0}. {1:dd.MM HH:mm} · {2} серверов", i + 1, s.UpdatedAt?.ToLocalTime(), s.Servers.Count))
 				.ToArray();
-			if (HistorySelector.ItemsSource is not string[] es || !es.SequenceEqual(history))
+			if (HistorySelector.ItemsSource is not string[] shown || !shown.SequenceEqual(history))
 			{
 				HistorySelector.ItemsSource = history;
 				// Whenever the history changes, the first entry is selected, or nothing when the
@@ -49,7 +49,7 @@ public partial class MainWindow
 			if (migrationUrl != saved.PendingMigrationUrl || migrationSource != saved.ActiveSubscriptionId) { migrationPreview = null; ConfirmMigrationButton.IsEnabled = false; }
 			// While a check is running or a preview is held, the description keeps the check's own
 			// text.
-			if (migrationPreview is null && migrationCancellation is null) MigrationDescription.Text = saved.PendingMigrationUrl is string _m ? Dalneto.Core.L10n.Format("Предложен новый адрес: {0}. Текущий: {1}. Сначала проверьте новый список.", new Uri(_m).IdnHost, saved.SubscriptionUrl is null ? "—" : new Uri(saved.SubscriptionUrl).IdnHost) : "";
+			if (migrationPreview is null && migrationCancellation is null) MigrationDescription.Text = saved.PendingMigrationUrl is string pendingUrl ? Dalneto.Core.L10n.Format("Предложен новый адрес: {0}. Текущий: {1}. Сначала проверьте новый список.", new Uri(pendingUrl).IdnHost, saved.SubscriptionUrl is null ? "—" : new Uri(saved.SubscriptionUrl).IdnHost) : "";
 		}
 		finally { updatingLibrary = false; }
 		// Runs after the flag is cleared, since HistoryChanged skipped the diff while the history

@@ -34,7 +34,7 @@ public partial class MainWindow : Window
         public override string ToString() => Name;
     }
 
-    private async Task SubscriptionAsync(bool automatic, bool showPageWhenNeeded)
+    private async Task RefreshSavedSubscriptionAsync()
     {
         var url = saved.SubscriptionUrl;
         if (url == null)

@@ -157,7 +157,7 @@ internal bool IsUpdatingSubscription => refreshingSubscription;
                 UpdateSubscriptionStatus();
             }
             return Task.CompletedTask; }
-        return subscriptionOperation = SubscriptionAsync(reason != SubscriptionRefreshReason.Manual, false);
+        return subscriptionOperation = RefreshSavedSubscriptionAsync();
     }
     SubscriptionClient CreateSubscriptionDownloader() {
         // In proxy mode with a connected engine, the subscription is downloaded through the local

@@ -483,7 +483,7 @@ public partial class MainWindow
         {
             await using var probe = CreateProbe();
             selected = await ResolveAsync(selected, action.Token);
-            await probe.ConnectAsync(selected, false, false, action.Token, applyOperatorLimits: false);
+            await probe.ConnectAsync(selected, false, false, action.Token, systemProxy: false);
             LatencyText.Text = L10n.Format("{0} мс", probe.LatencyMs);
             Notice.Text = L10n.Format("Сервер отвечает. Пинг: {0} мс.", probe.LatencyMs);
         }

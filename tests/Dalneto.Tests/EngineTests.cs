@@ -38,7 +38,7 @@ public sealed class EngineTests : IDisposable
         await using var engine = Engine(Policy);
         var states = new List<ConnectionState>();
         engine.Changed += update => states.Add(update.State);
-        await engine.ConnectAsync(protocol == "vmess" ? Vmess : Shadowsocks, false, false, default, applyOperatorLimits: true);
+        await engine.ConnectAsync(protocol == "vmess" ? Vmess : Shadowsocks, false, false, default, systemProxy: true);
         Assert.Equal([ConnectionState.Connecting, ConnectionState.Connected], states);
         Assert.InRange(engine.LatencyMs, 1, 8000);
 

@@ -20,10 +20,10 @@ public interface IVpnEngine : IAsyncDisposable
     int LatencyMs { get; }
     /// <summary>The user's routing and DNS choices for the next connect.</summary>
     void Configure(NetworkPolicy policy);
-    /// <param name="applyOperatorLimits">The system-proxy switch (true in proxy mode): open the
+    /// <param name="systemProxy">The system-proxy switch (true in proxy mode): open the
     /// loopback HTTP inbound and point the system proxy at it until disconnect.</param>
     Task ConnectAsync(ServerProfile profile, bool fullTun, bool bypassLan, CancellationToken ct,
-        bool applyOperatorLimits = false);
+        bool systemProxy = false);
     Task DisconnectAsync();
     /// <summary>Null when the totals are unavailable.</summary>
     Task<TrafficSnapshot?> ReadTrafficAsync(CancellationToken ct);

@@ -90,10 +90,10 @@ public static class UpdateCoordinator
             PreserveBrand(root, Path.Combine(workspace, "next"), manifest.AppId, publicKey ?? Branding.PublicKey);
             // Pid and start time of this process are recorded so the helper can wait for exactly
             // this instance to exit.
-            var after = Environment.ProcessId;
+            var ownerPid = Environment.ProcessId;
             var started = Process.GetCurrentProcess().StartTime.ToUniversalTime().Ticks;
             var plan = new UpdatePlan(
-                root, manifest.Version, after, started,
+                root, manifest.Version, ownerPid, started,
                 Path.GetFileName(workspace), manifest.AppId);
             await File.WriteAllTextAsync(
                 Path.Combine(workspace, "plan.json"),

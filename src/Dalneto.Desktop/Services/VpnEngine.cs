@@ -23,7 +23,7 @@ public sealed class VpnEngine : IVpnEngine
     private static readonly TimeSpan HealthBound = TimeSpan.FromSeconds(8);
 
     private readonly string coreFolder;
-    private readonly IProxySettings? systemProxy = OperatingSystem.IsWindows() ? new WindowsProxySettings() : null;
+    private readonly IProxySettings? proxySettings = OperatingSystem.IsWindows() ? new WindowsProxySettings() : null;
     private NetworkPolicy policy = new();
     private Run? run;
 
@@ -66,12 +66,12 @@ public sealed class VpnEngine : IVpnEngine
     public void Configure(NetworkPolicy policy) => this.policy = policy;
 
     public async Task ConnectAsync(ServerProfile profile, bool fullTun, bool bypassLan, CancellationToken ct,
-        bool applyOperatorLimits = false)
+        bool systemProxy = false)
     {
         await DisconnectAsync();
         // A group is resolved to one of its servers by the caller.
         if (profile.IsAutomatic) throw new ProfileException(L10n.Text("Выберите сервер из автогруппы."));
-        var current = new Run(applyOperatorLimits ? ConfigurationBuilder.FreePort() : null);
+        var current = new Run(systemProxy ? ConfigurationBuilder.FreePort() : null);
         run = current;
         LatencyMs = 0;
         SetState(ConnectionState.Connecting, L10n.Format("Подключаемся: {0}…", profile.DisplayName));
@@ -87,10 +87,10 @@ public sealed class VpnEngine : IVpnEngine
             }, ct);
             if (fullTun) await StartTunnelAsync(current, profile, xray, bypassLan, ct);
             LatencyMs = await CheckHealthAsync(current, ct);
-            if (current.HttpPort is { } port && systemProxy is not null)
+            if (current.HttpPort is { } port && proxySettings is not null)
             {
-                current.PreviousProxy = systemProxy.Read();
-                systemProxy.Write(new ProxySettings(true, $"127.0.0.1:{port}", Bypass(bypassLan), null));
+                current.PreviousProxy = proxySettings.Read();
+                proxySettings.Write(new ProxySettings(true, $"127.0.0.1:{port}", Bypass(bypassLan), null));
             }
             SetState(ConnectionState.Connected, L10n.Format("Подключено: {0}", profile.DisplayName));
         }
@@ -429,7 +429,7 @@ public sealed class VpnEngine : IVpnEngine
             process.Dispose();
         }
         foreach (var file in current.Files) File.Delete(file);
-        if (current.PreviousProxy is { } previous) systemProxy?.Write(previous);
+        if (current.PreviousProxy is { } previous) proxySettings?.Write(previous);
     }
 
     private void SetState(ConnectionState state, string message)
