@@ -21,7 +21,7 @@ public static class XraySubscription
                 : [document.RootElement];
             // The cap counts raw items before any is checked, so invalid entries count toward it
             // too.
-            if (items.Length > 1_000)
+            if (items.Length > SubscriptionParser.MaxServers)
                 throw new ProfileException(L10n.Text("Слишком много конфигураций."));
             var profiles = new List<ServerProfile>();
             var errors = new List<string>();

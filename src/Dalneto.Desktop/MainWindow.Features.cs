@@ -462,8 +462,7 @@ public sealed partial class MainWindow
     {
         // The length is checked before normalizing so that oversized input is never processed. The
         // limit counts UTF-16 characters, not bytes.
-        const int maximumSubscriptionBytes = 2 * 1024 * 1024;
-        if (value.Length > maximumSubscriptionBytes) return false;
+        if (value.Length > SubscriptionParser.MaxBytes) return false;
         value = SubscriptionInputNormalizer.Normalize(value);
         return new[] { "https://", "vless://", "vmess://", "trojan://", "ss://", "happ://add/" }
             .Any(p => value.StartsWith(p, StringComparison.OrdinalIgnoreCase))

@@ -73,8 +73,7 @@ public partial class MainWindow
         try
         {
             await Task.Run(GuardController.Enable);
-            var observed = await Task.Run(GuardController.ReadState);
-            guardState = observed;
+            guardState = await Task.Run(GuardController.ReadState);
             // Rules that do not read back as fully On count as a failure, even though Enable
             // returned without an error.
             if (guardState != GuardState.On) throw new ProfileException(L10n.Text("Windows не подтвердила все правила защиты."));
@@ -87,8 +86,7 @@ public partial class MainWindow
             // state. The failure text is appended after UpdateGuardUi because UpdateGuardUi
             // replaces the status text.
             guardChanging = false;
-            var observed = await Task.Run(GuardController.ReadState);
-            guardState = observed;
+            guardState = await Task.Run(GuardController.ReadState);
             UpdateGuardUi();
             if (failure != null) GuardStatus.Text += " " + failure;
         }
@@ -103,13 +101,12 @@ public partial class MainWindow
         guardGeneration++;
         string? failure = null;
         UpdateGuardUi();
-        try { await Task.Run(GuardController.Disable); var observed = await Task.Run(GuardController.ReadState); guardState = observed; }
+        try { await Task.Run(GuardController.Disable); guardState = await Task.Run(GuardController.ReadState); }
         catch { failure = L10n.Text("Не удалось отключить защиту. Нужны права администратора."); }
         finally
         {
             guardChanging = false;
-            var observed = await Task.Run(GuardController.ReadState);
-            guardState = observed;
+            guardState = await Task.Run(GuardController.ReadState);
             UpdateGuardUi();
             if (failure != null) GuardStatus.Text += " " + failure;
         }

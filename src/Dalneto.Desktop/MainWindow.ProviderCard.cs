@@ -55,13 +55,12 @@ public partial class MainWindow : Window
             stack.Children.Add(header);
             // The title takes the remaining width and each icon button gets a fixed 30 px, which
             // keeps long names trimmed instead of pushing the icons out.
-            var columns = new ColumnDefinitions
+            header.ColumnDefinitions = new ColumnDefinitions
             {
                 new ColumnDefinition(new GridLength(1, GridUnitType.Star)),
                 new ColumnDefinition(new GridLength(30, GridUnitType.Pixel)),
                 new ColumnDefinition(new GridLength(30, GridUnitType.Pixel))
             };
-            header.ColumnDefinitions = columns;
             header.ColumnSpacing = 2;
 
             var titleButton = new Button();
