@@ -9,7 +9,7 @@ using Xunit;
 namespace Dalneto.Tests;
 
 /// <summary>Routing, appearance, behaviour, updates and support, from the window.</summary>
-public class SettingsJobTests
+public class SettingsTests
 {
     [Fact]
     public void SavesRulesDnsAndPresets() => Ui.Run(async () =>

@@ -5,8 +5,8 @@ using Xunit;
 
 namespace Dalneto.Tests;
 
-/// <summary>The connection jobs, from the window through the real engine and the stand-in VPN server.</summary>
-public class ConnectionJobTests
+/// <summary>Connecting, from the window through the real engine and the stand-in VPN server.</summary>
+public class ConnectionTests
 {
     // Same country as the stand-in servers, another protocol, nothing listening.
     const string DeadGerman = "trojan://p@127.0.0.1:9#%F0%9F%87%A9%F0%9F%87%AA%20Dead";

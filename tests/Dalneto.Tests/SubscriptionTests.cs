@@ -5,8 +5,8 @@ using Xunit;
 
 namespace Dalneto.Tests;
 
-/// <summary>The subscription jobs, each run from the window as a user does it.</summary>
-public class SubscriptionJobTests
+/// <summary>Subscriptions and their servers, each handled from the window as a user does it.</summary>
+public class SubscriptionTests
 {
     [Fact]
     public void AddsThroughDialogClipboardAndHappLinkAndRefusesBadInput() => Ui.Run(async () =>
