@@ -217,7 +217,7 @@ public partial class MainWindow : Window
         if (cached.Length != candidateIds.Count)
         {
             results = await new ServerSelection(CreateProbe).MeasureAsync(candidates, ct, (d, t) =>
-                ResolvingStatus(Dalneto.Core.L10n.Format("Переподключение: проверяем серверы… {0}/{1}", d, t)));
+                ResolvingStatus(L10n.Format("Переподключение: проверяем серверы… {0}/{1}", d, t)));
             VerifyAutomaticScope(subscription, snapshot);
             // Old entries for all candidates are removed before the new ones are stored, so a
             // server with no result this time does not keep an outdated time.
@@ -230,7 +230,7 @@ public partial class MainWindow : Window
             ?? throw new ProfileException(L10n.Text("Серверы не ответили на проверку. Выберите сервер вручную или повторите позже."));
         selectedAutomaticallyId = best.Profile.Id;
         selectedAutomaticallyAt = DateTimeOffset.UtcNow;
-        AutoSelectionSummary.Text = Dalneto.Core.L10n.Format("Выбран {0} · {1} мс", best.Profile.DisplayName, best.Milliseconds);
+        AutoSelectionSummary.Text = L10n.Format("Выбран {0} · {1} мс", best.Profile.DisplayName, best.Milliseconds);
         return best.Profile;
     }
 
@@ -276,12 +276,12 @@ public partial class MainWindow : Window
         action = new CancellationTokenSource();
         SetBusy(true);
         ServerProfile? chosen = null;
-        AutoSelectionSummary.Text = Dalneto.Core.L10n.Text("Проверяем доступность и пинг серверов…");
+        AutoSelectionSummary.Text = L10n.Text("Проверяем доступность и пинг серверов…");
         try
         {
             var candidates = AutomaticCandidates();
             var results = await new ServerSelection(CreateProbe).MeasureAsync(candidates, action.Token, (d, t) =>
-                AutoSelectionSummary.Text = Dalneto.Core.L10n.Format("Проверяем серверы… {0}/{1}", d, t));
+                AutoSelectionSummary.Text = L10n.Format("Проверяем серверы… {0}/{1}", d, t));
             action.Token.ThrowIfCancellationRequested();
             VerifyAutomaticScope(before.ActiveSubscriptionId, snapshot);
             foreach (var item in candidates) measurements.Remove(item.Id);
@@ -292,7 +292,7 @@ public partial class MainWindow : Window
             var best = requested
                 ? results.Where(p => p.Available).OrderBy(p => p.Milliseconds).FirstOrDefault()?.Profile
                 : stability.Choose(results, activeProfile?.Id, selectedAutomaticallyAt, null);
-            if (best is null) throw new ProfileException(Dalneto.Core.L10n.Text("Серверы не ответили на проверку. Выберите сервер вручную или повторите позже."));
+            if (best is null) throw new ProfileException(L10n.Text("Серверы не ответили на проверку. Выберите сервер вручную или повторите позже."));
             chosen = best;
             // While connected, SelectedId is left alone; it changes only after SwitchAsync below
             // succeeds, so a failed switch does not leave a server that is not in use recorded as
@@ -307,13 +307,13 @@ public partial class MainWindow : Window
                 selectedAutomaticallyAt = DateTimeOffset.UtcNow;
             }
             var milliseconds = results.First(p => p.Profile.Id == best.Id).Milliseconds;
-            AutoSelectionSummary.Text = Dalneto.Core.L10n.Format("Выбран {0} · {1} мс. Ответили {2}/{3}.", best.DisplayName, milliseconds, results.Count(p => p.Available), candidates.Count);
-            Notice.Text = Dalneto.Core.L10n.Text("Автовыбор обновляется каждые 3 минуты. Нажмите на страну для ручного выбора.");
+            AutoSelectionSummary.Text = L10n.Format("Выбран {0} · {1} мс. Ответили {2}/{3}.", best.DisplayName, milliseconds, results.Count(p => p.Available), candidates.Count);
+            Notice.Text = L10n.Text("Автовыбор обновляется каждые 3 минуты. Нажмите на страну для ручного выбора.");
             FilterServers();
         }
-        catch (OperationCanceledException) { AutoSelectionSummary.Text = Dalneto.Core.L10n.Text("Проверка отменена. Выбор сервера сохранён."); }
+        catch (OperationCanceledException) { AutoSelectionSummary.Text = L10n.Text("Проверка отменена. Выбор сервера сохранён."); }
         catch (ProfileException ex) { AutoSelectionSummary.Text = ex.Message; }
-        catch { AutoSelectionSummary.Text = Dalneto.Core.L10n.Text("Не удалось проверить серверы. Текущее соединение сохранено."); }
+        catch { AutoSelectionSummary.Text = L10n.Text("Не удалось проверить серверы. Текущее соединение сохранено."); }
         finally
         {
             action?.Dispose();
@@ -332,7 +332,7 @@ public partial class MainWindow : Window
                 // Only the automatic flag is restored to its earlier value; SelectedId was not
                 // changed while connected.
                 CommitPreferences(saved with { AutomaticSelection = before.AutomaticSelection });
-                AutoSelectionSummary.Text = Dalneto.Core.L10n.Text("Новый сервер не подключился. Прежний выбор сохранён.");
+                AutoSelectionSummary.Text = L10n.Text("Новый сервер не подключился. Прежний выбор сохранён.");
             }
         }
     }

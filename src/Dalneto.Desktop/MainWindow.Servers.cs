@@ -25,7 +25,7 @@ public partial class MainWindow : Window
     internal Func<AutomaticReportClient> AutomaticReportFactory { get; set; } =
         () => new AutomaticReportClient();
 
-    private Services.SavedState saved = new();
+    private SavedState saved = new();
     private readonly Stopwatch connectedTime = new();
     private bool loading = true;
     /// <summary>
@@ -44,7 +44,7 @@ public partial class MainWindow : Window
 
     internal Func<TimeSpan, CancellationToken, Task> RecoveryDelay { get; set; } = Task.Delay;
     internal Action<bool> RegisterBrowserImport { get; set; } = enabled =>
-        Services.BrowserImport.Register(enabled, Environment.ProcessPath!);
+        BrowserImport.Register(enabled, Environment.ProcessPath!);
     /// <summary>
     /// Direct client with no proxy or redirects, so inspection reaches the network itself rather
     /// than going through our own system proxy; connect is limited to four seconds, the whole
@@ -60,7 +60,7 @@ public partial class MainWindow : Window
         {
             Timeout = TimeSpan.FromSeconds(10)
         };
-    internal Action<bool> RegisterStartup { get; set; } = Services.StartupRegistration.Set;
+    internal Action<bool> RegisterStartup { get; set; } = StartupRegistration.Set;
     internal Func<ControlClient> ControlFactory { get; set; } = () => new ControlClient();
     internal Func<DateTimeOffset> SubscriptionClock { get; set; } = () => DateTimeOffset.UtcNow;
     internal Action<Uri> OpenSupportLink { get; set; } = uri =>
@@ -71,11 +71,11 @@ public partial class MainWindow : Window
     internal Func<string?> UpdateFeedAddress { get; set; } =
         () => ProductIdentity.Current.UpdateUrl;
     internal Func<string, CancellationToken, Task<string>> UpdateManifestFetcher { get; set; } =
-        Services.UpdateCoordinator.FetchManifestAsync;
-    internal Func<string> UpdateTrustKey { get; set; } = () => Services.Branding.PublicKey;
+        UpdateCoordinator.FetchManifestAsync;
+    internal Func<string> UpdateTrustKey { get; set; } = () => Branding.PublicKey;
 
-    internal MainWindow(Services.SecureStore storage, Services.IVpnEngine vpn,
-        Func<Services.IVpnEngine> probes, Func<bool> admin, Func<string?> tunnel,
+    internal MainWindow(SecureStore storage, IVpnEngine vpn,
+        Func<IVpnEngine> probes, Func<bool> admin, Func<string?> tunnel,
         Func<SubscriptionClient> downloads)
     {
         store = storage;
