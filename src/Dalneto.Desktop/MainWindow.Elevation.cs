@@ -40,7 +40,7 @@ public partial class MainWindow : Window
             CommitPreferences(original);
             if (!closing)
             {
-                ModeUi(saved.Mode);
+                UpdateModeUi(saved.Mode);
                 ModalStatus.Text = L10n.Text("Перезапуск отменён. Можно повторить или продолжить в режиме прокси.");
                 Notice.Text = ModalStatus.Text;
             }

@@ -252,7 +252,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void ModeUi(ConnectionMode mode)
+    private void UpdateModeUi(ConnectionMode mode)
     {
         TunModeButton.Classes.Set("selected", mode == ConnectionMode.Tun);
         ProxyModeButton.Classes.Set("selected", mode == ConnectionMode.Proxy);
@@ -281,7 +281,7 @@ public partial class MainWindow : Window
         {
             saved = saved with { Mode = target };
             TrySave();
-            ModeUi(target);
+            UpdateModeUi(target);
         }
     }
 
@@ -330,7 +330,7 @@ public partial class MainWindow : Window
         // not stay highlighted.
         if (activeProfile is not { } previous || !ModeAllowed(mode))
         {
-            FilterServers(); ModeUi(saved.Mode); return;
+            FilterServers(); UpdateModeUi(saved.Mode); return;
         }
         var previousMode = activeMode;
         // The clicked server is kept separately because reselection may resolve it to a different
@@ -340,7 +340,7 @@ public partial class MainWindow : Window
         switching = true;
         action = new CancellationTokenSource();
         SetBusy(true);
-        ModeUi(mode);
+        UpdateModeUi(mode);
         Notice.Text = L10n.Text("Проверяем новый маршрут…");
         try
         {
@@ -412,7 +412,7 @@ public partial class MainWindow : Window
             // source.
             recoveryAction = null;
             action.Dispose(); action = null; switching = false; SetBusy(false);
-            FilterServers(); ModeUi(saved.Mode);
+            FilterServers(); UpdateModeUi(saved.Mode);
             // The final notice is reposted because FilterServers, SetBusy and queued engine
             // Changed posts can overwrite Notice.Text during this turn; the post runs after them.
             var conclusion = Notice.Text;
@@ -423,7 +423,7 @@ public partial class MainWindow : Window
     private void RefreshUi()
     {
         FilterServers();
-        ModeUi(saved.Mode);
+        UpdateModeUi(saved.Mode);
         ServerCount.Text = saved.Servers.Count.ToString();
         SubscriptionSummary.Text = saved.Servers.Count > 0
             ? L10n.Format("{0} серверов · ", saved.Servers.Count) +
